@@ -70,8 +70,8 @@ internal sealed class DebtsView : UserControl, ISectionView
         _kDue = new KpiCard("ΛΗΓΟΥΝ ΣΕ Ε’ERA");
 
         _grid = new DataGridView();
-        _inst = ViewKit.MakeGrid();
-        _hist = ViewKit.MakeGrid();
+        _inst = ViewKit.Grid();
+        _hist = ViewKit.Grid();
 
         _tInst = UiButton.Seg("Αναλυτικό");
         _tHist = UiButton.Seg("Ιστορικό ανακτήσεων");

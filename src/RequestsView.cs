@@ -55,9 +55,9 @@ internal sealed class RequestsView : UserControl, ISectionView
 
         _grid.ColumnHeadersVisible = false;
         _grid.CellBorderStyle = DataGridViewCellBorderStyle.None;
-        ViewKit.Col(_grid, "", 88, fill: false, mainText: false, flag: "flag");
-        ViewKit.Col(_grid, "Θέμα", 220, fill: false, mainText: true, flag: "main");
-        ViewKit.Col(_grid, "Κατάσταση", 140, fill: false, mainText: false, flag: "state");
+        ViewKit.Col(_grid, "", 88, fill: false, name: "flag");
+        ViewKit.Col(_grid, "Θέμα", 220, fill: false, name: "main");
+        ViewKit.Col(_grid, "Κατάσταση", 140, fill: false, name: "state");
         _hover = ViewKit.TrackHover(_grid);
 
         var petition = new Panel { Dock = DockStyle.Fill, BackColor = Theme.Surface };

@@ -191,6 +191,19 @@ internal sealed class UiButton : Button
     }
 
     private static Color Hex(int rgb) => Theme.Hex(rgb);
+
+    public static UiButton Primary(string text, int? width = null) => Make(text, ButtonKind.Primary, width);
+    public static UiButton Secondary(string text, int? width = null) => Make(text, ButtonKind.Secondary, width);
+    public static UiButton Ghost(string text, int? width = null) => Make(text, ButtonKind.Ghost, width);
+    public static UiButton Seg(string text, int? width = null) => Make(text, ButtonKind.Segment, width);
+
+    /// <summary>A fixed width replaces the fitted one.</summary>
+    private static UiButton Make(string text, ButtonKind kind, int? width)
+    {
+        var b = new UiButton(text, kind);
+        if (width is { } w) b.Width = w;
+        return b;
+    }
 }
 
 /// <summary>Segmented-button container: a borderless SegTrack card with 3 px padding around
@@ -446,7 +459,7 @@ internal sealed class ClientListBox : ListBox
             if (badgeCount > 0) Theme.Badge(g, (int)r.Right - 10, centerY, badgeCount);
             else
             {
-                var status = StatusOf?.Invoke(c) ?? ClientStatus.None;
+                var status = StatusOf?.Invoke(c) ?? ClientStatus.Unknown;
                 var color = status switch
                 {
                     ClientStatus.Ok => Theme.DotOk,

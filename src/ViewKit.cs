@@ -55,6 +55,14 @@ internal static class ViewKit
         return g;
     }
 
+    /// <summary>A themed text box; multiline for a mail body.</summary>
+    public static TextBox MakeBox(bool multiline = false) => new()
+    {
+        Dock = multiline ? DockStyle.Fill : DockStyle.Top, Multiline = multiline, Font = Theme.Body,
+        ScrollBars = multiline ? ScrollBars.Vertical : ScrollBars.None, BorderStyle = BorderStyle.FixedSingle,
+        BackColor = Theme.Surface, ForeColor = Theme.Text,
+    };
+
     /// <summary>Plain text column with consistent alignment handling.</summary>
     public static DataGridViewTextBoxColumn Col(DataGridView g, string header, int width, bool right = false, bool fill = false, string? name = null)
     {

@@ -1,0 +1,248 @@
+namespace MyDataDocs.Core;
+
+// Members whose work belongs to the later issues (myDATA, GSIS, PDF/Excel, requests, monthly
+// reports, debts, e-mail, import) and is not written yet.
+
+public class MyDataException : Exception
+{
+    public MyDataException(string message, Exception inner = null) : base(message, inner) { }
+}
+
+public sealed class MyDataAuthException : MyDataException
+{
+    public MyDataAuthException(string message) : base(message) { }
+}
+
+public sealed class MyDataClient
+{
+    public MyDataClient(HttpClient http, string baseUrl, string userId, string subscriptionKey, ILog log) { }
+    public int MaxAttempts { get; set; } = 3;
+    public Task TestConnectionAsync(CancellationToken ct) => throw new NotImplementedException();
+}
+
+public static class DocService
+{
+    public static Task<FetchResult> FetchAsync(MyDataClient api, ClientInfo c, DateTime from, DateTime to,
+        CancellationToken ct, IProgress<string> progress, FetchSides sides) => throw new NotImplementedException();
+    public static FetchResult Merge(FetchResult previous, FetchResult fresh, FetchSides sides) => throw new NotImplementedException();
+}
+
+public sealed class GsisException : Exception
+{
+    public GsisException(string message) : base(message) { }
+}
+
+public sealed class GsisClient
+{
+    public GsisClient(HttpClient http, string user, string password) { }
+    public Task<string> GetNameAsync(string afm, CancellationToken ct) => throw new NotImplementedException();
+}
+
+public sealed partial class AfmNameResolver
+{
+    public AfmNameResolver(GsisClient gsis) { }
+    public string LastWarning { get; private set; }
+    public Task ResolveAsync(IEnumerable<DocRecord> docs, IProgress<string> progress, CancellationToken ct) => throw new NotImplementedException();
+}
+
+public readonly record struct PdfProgress(int Done, int Total);
+
+public sealed class PdfDownloader
+{
+    public PdfDownloader(HttpClient http, ILog log, object unknownThird) { }
+    public int MaxParallel { get; set; } = 4;
+    public Task DownloadAllAsync(IReadOnlyList<(DocRecord Doc, string Path)> items, IProgress<PdfProgress> progress, CancellationToken ct) => throw new NotImplementedException();
+    public static bool FileIsPdf(string path) => throw new NotImplementedException();
+}
+
+public static class FileNaming
+{
+    public static string PdfPath(string exportFolder, string clientName, DocRecord d) => throw new NotImplementedException();
+    public static string ExcelPath(string exportFolder, string clientName, DateTime from, DateTime to) => throw new NotImplementedException();
+    public static string Sanitize(string name, string fallback) => throw new NotImplementedException();
+}
+
+public static class ExcelExporter
+{
+    public static void Export(string path, FetchResult r) => throw new NotImplementedException();
+}
+
+public sealed class AadeApiException : Exception
+{
+    public AadeApiException(string message) : base(message) { }
+}
+
+public static class TaxisnetSession
+{
+    public static HttpMessageHandler CreateHandler() => throw new NotImplementedException();
+}
+
+public sealed class AadeRequestsClient
+{
+    public AadeRequestsClient(HttpClient http) { }
+    public Task<bool> LoginAsync(string user, string password, CancellationToken ct) => throw new NotImplementedException();
+    public Task GetUserAsync(string afm, CancellationToken ct) => throw new NotImplementedException();
+    public Task<List<AadeRequest>> ListAsync(CancellationToken ct) => throw new NotImplementedException();
+    public static (List<AadeRequest> Merged, int New, int Changed, int Answered) Merge(List<AadeRequest> previous, List<AadeRequest> fresh, DateTime now) => throw new NotImplementedException();
+}
+
+public readonly record struct YearMonth(int Year, int Month)
+{
+    public int Index => Year * 12 + Month - 1;
+    public static YearMonth FromIndex(int index) => new(index / 12, index % 12 + 1);
+    public static bool TryParse(string text, out YearMonth value) => throw new NotImplementedException();
+    public static List<YearMonth> Range(YearMonth from, YearMonth to) => throw new NotImplementedException();
+    public override string ToString() => $"{Month:00}/{Year:0000}";
+}
+
+public enum ReportClientStatus { Available, NoAccess, Failed }
+
+public sealed class ClientReportResult
+{
+    public List<YearMonth> Downloaded { get; } = new();
+    public List<YearMonth> Skipped { get; } = new();
+    public List<YearMonth> NotAvailable { get; } = new();
+    public List<YearMonth> NoFile { get; } = new();
+    public List<string> Errors { get; } = new();
+    public ReportClientStatus Status { get; set; }
+    public string Summary() => throw new NotImplementedException();
+}
+
+public sealed class AadeMonthlyReportApi
+{
+    public AadeMonthlyReportApi(HttpClient http) { }
+}
+
+public static class AadeApiReportRunner
+{
+    public static Task<ClientReportResult> RunClientAsync(AadeMonthlyReportApi api, ClientInfo client, YearMonth from, YearMonth to,
+        string root, bool skipExisting, IProgress<string> log, CancellationToken ct) => throw new NotImplementedException();
+}
+
+public static class MonthlyReportRunner
+{
+    public static Task<ClientReportResult> RunClientAsync(IReportBrowser browser, ClientInfo client, YearMonth from, YearMonth to,
+        string root, bool skipExisting, IProgress<string> log, CancellationToken ct) => throw new NotImplementedException();
+}
+
+public sealed record SelectOption(string Value, string Label);
+
+public enum PageState { OnPage, Navigated, Failed }
+
+public sealed class ReportBrowserException : Exception
+{
+    public ReportBrowserException(string message) : base(message) { }
+    public ReportBrowserException(string message, Exception inner) : base(message, inner) { }
+}
+
+public interface IReportBrowser
+{
+    Task ResetSessionAsync(CancellationToken ct);
+    Task<bool> LoginAsync(string username, string password, CancellationToken ct);
+    Task OpenReportsAsync(CancellationToken ct);
+    Task<IReadOnlyList<SelectOption>> GetYearOptionsAsync(CancellationToken ct);
+    Task<IReadOnlyList<SelectOption>> GetMonthOptionsAsync(CancellationToken ct);
+    Task SelectYearAsync(SelectOption o, CancellationToken ct);
+    Task SelectMonthAsync(SelectOption o, CancellationToken ct);
+    Task<bool> HasDigitalFileAsync(CancellationToken ct);
+    Task DownloadDigitalFileAsync(string path, CancellationToken ct);
+    Task<PageState> EnsureOnReportsAsync(CancellationToken ct);
+}
+
+public static class ReportPaths
+{
+    public static string DefaultRoot => throw new NotImplementedException();
+    public static string PdfPath(string root, string clientName, YearMonth ym) => throw new NotImplementedException();
+    public static string ClientFolder(string root, string clientName) => throw new NotImplementedException();
+}
+
+public static class ReportZip
+{
+    public static List<string> Collect(string root, IEnumerable<string> clientNames, YearMonth from, YearMonth to) => throw new NotImplementedException();
+    public static int Create(string zipPath, string root, List<string> files) => throw new NotImplementedException();
+}
+
+public sealed class AadeDebtsClient
+{
+    public AadeDebtsClient(HttpClient http) { }
+    public Task<DebtsResult> FetchAsync(ClientInfo c, IProgress<(int Percent, string Message)> progress, CancellationToken ct) => throw new NotImplementedException();
+}
+
+public sealed class KeaoClient
+{
+    public KeaoClient(HttpClient http) { }
+    public Task<KeaoResult> FetchAsync(ClientInfo c, IProgress<(int Percent, string Message)> progress, CancellationToken ct) => throw new NotImplementedException();
+}
+
+public static class AadeDebts
+{
+    public static string Fmt(decimal amount) => throw new NotImplementedException();
+    public static int MarkNew(DebtsResult fresh, DebtsResult previous) => throw new NotImplementedException();
+    public static DebtsResult ParseSaved(string freeHtml, string settledHtml, string afm) => throw new NotImplementedException();
+}
+
+public static class Keao
+{
+    public static DateTime? ParseDate(string text) => throw new NotImplementedException();
+}
+
+public static class DebtsPdf
+{
+    public static string FooterNote { get; set; } = "";
+    public static void Save(DebtsResult r, ClientInfo c, string path) => throw new NotImplementedException();
+    public static void SaveKeao(KeaoResult r, ClientInfo c, string path) => throw new NotImplementedException();
+    public static string FileName(ClientInfo c, DebtsResult r) => throw new NotImplementedException();
+    public static string KeaoFileName(ClientInfo c, KeaoResult r) => throw new NotImplementedException();
+}
+
+public static partial class Mailer
+{
+    public static Task<(List<OutgoingEmail> Sent, List<string> Failed)> SendAsync(EmailSettings settings, IReadOnlyList<OutgoingEmail> mails,
+        IProgress<string> progress = null, CancellationToken ct = default) => throw new NotImplementedException();
+    public static string Friendly(Exception ex) => throw new NotImplementedException();
+}
+
+public static class EmailComposer
+{
+    public static string LogKey(DebtItem d) => throw new NotImplementedException();
+    public static OutgoingEmail Debts(AppSettings s, ClientInfo c, DebtsResult aade, KeaoResult keao, List<string> pdfs, bool onlyNew, SentLog log) => throw new NotImplementedException();
+    public static OutgoingEmail Monthly(AppSettings s, ClientInfo c, YearMonth month, string pdfPath) => throw new NotImplementedException();
+    public static OutgoingEmail RequestAnswer(AppSettings s, ClientInfo c, AadeRequest r) => throw new NotImplementedException();
+}
+
+public enum ImportAction { New, Update, Skip }
+public enum ImportStatus { Ok, Warning, Error }
+public enum MyDataCheck { Pending, Ok, NotOk, Unchecked }
+
+public sealed class ImportRow
+{
+    public int RowNumber { get; set; }
+    public string Afm { get; set; } = "";
+    public string Name { get; set; } = "";
+    public string UserId { get; set; } = "";
+    public string SubscriptionKey { get; set; } = "";
+    public string TaxisUsername { get; set; } = "";
+    public string TaxisPassword { get; set; } = "";
+    public string AmeAmka { get; set; } = "";
+    public string Email { get; set; } = "";
+    public bool IsAmka => AmeAmka.Length == 11 && AmeAmka.All(char.IsDigit);
+    public string Ame => IsAmka ? "" : AmeAmka;
+    public bool HasMyData => UserId.Length > 0 && SubscriptionKey.Length > 0;
+    public bool HasTaxis => TaxisUsername.Length > 0 && TaxisPassword.Length > 0;
+    public List<string> Errors { get; } = new();
+    public ImportAction Action { get; set; }
+    public MyDataCheck MyDataCheck { get; set; }
+    public ImportStatus Status => throw new NotImplementedException();
+    public string StatusText => throw new NotImplementedException();
+    public bool WillImport => throw new NotImplementedException();
+}
+
+public static class ClientImport
+{
+    public static List<ImportRow> Read(string path, bool withDebts) => throw new NotImplementedException();
+    public static void Validate(List<ImportRow> rows, IReadOnlyList<ClientInfo> existing, bool updateExisting) => throw new NotImplementedException();
+    public static void Apply(IReadOnlyList<ImportRow> rows, List<ClientInfo> clients) => throw new NotImplementedException();
+    public static void CreateTemplate(string path, bool hasMyData, bool withDebts) => throw new NotImplementedException();
+    public static IEnumerable<string> Secrets(IEnumerable<ImportRow> rows) => throw new NotImplementedException();
+    public static int CountAfter(IReadOnlyList<ImportRow> rows, int existingCount) => throw new NotImplementedException();
+}
