@@ -1,0 +1,101 @@
+// Stand-in server for the program's outside services, on loopback only. The program reaches it
+// through MYDATADOCS_SERVICES=http://127.0.0.1:PORT/: a request for https://HOST/PATH arrives here
+// as /HOST/PATH, and the first path segment picks the service. Every answer is worked out from
+// data.json (or the file given with --data), read again on each request so that edits show at once.
+//
+//   dotnet StandIn.dll [--port 8790] [--data data.json]
+//
+// Services:
+//   license.zalsanix.gr  the vendor's licence server. It refuses every request and activation
+//                        (HTTP 403, {"error": "..."}): no licence can be had from a stand-in.
+using System.Net;
+using System.Text;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+
+var port = 8790;
+var dataPath = Path.Combine(AppContext.BaseDirectory, "data.json");
+for (var i = 0; i + 1 < args.Length; i += 2)
+{
+    if (args[i] == "--port") port = int.Parse(args[i + 1]);
+    else if (args[i] == "--data") dataPath = Path.GetFullPath(args[i + 1]);
+}
+
+var listener = new HttpListener();
+listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+listener.Start();
+Console.WriteLine($"stand-in listening on http://127.0.0.1:{port}/ (data {dataPath})");
+
+while (true)
+{
+    var ctx = await listener.GetContextAsync();
+    _ = Task.Run(async () =>
+    {
+        try { await StandIn.Services.Handle(ctx, dataPath); }
+        catch (Exception ex)
+        {
+            Console.Error.WriteLine(ex);
+            try { await StandIn.Http.Send(ctx, 500, "text/plain", ex.Message); } catch { }
+        }
+    });
+}
+
+namespace StandIn
+{
+    internal static class Http
+    {
+        public static async Task Send(HttpListenerContext ctx, int status, string type, string body)
+        {
+            var bytes = Encoding.UTF8.GetBytes(body);
+            await SendBytes(ctx, status, type, bytes);
+        }
+
+        public static async Task SendBytes(HttpListenerContext ctx, int status, string type, byte[] bytes)
+        {
+            ctx.Response.StatusCode = status;
+            ctx.Response.ContentType = type;
+            ctx.Response.ContentLength64 = bytes.Length;
+            await ctx.Response.OutputStream.WriteAsync(bytes);
+            ctx.Response.Close();
+        }
+
+        public static Task Json(HttpListenerContext ctx, int status, JsonNode body) =>
+            Send(ctx, status, "application/json; charset=utf-8", body.ToJsonString());
+
+        public static async Task<string> Body(HttpListenerContext ctx)
+        {
+            using var r = new StreamReader(ctx.Request.InputStream, Encoding.UTF8);
+            return await r.ReadToEndAsync();
+        }
+    }
+
+    internal static partial class Services
+    {
+        public static async Task Handle(HttpListenerContext ctx, string dataPath)
+        {
+            var path = ctx.Request.Url!.AbsolutePath;
+            var parts = path.TrimStart('/').Split('/', 2);
+            var host = parts[0].ToLowerInvariant();
+            var rest = "/" + (parts.Length > 1 ? parts[1] : "");
+            var data = JsonNode.Parse(await File.ReadAllTextAsync(dataPath))!.AsObject();
+            Console.WriteLine($"{ctx.Request.HttpMethod} {host}{rest}");
+            switch (host)
+            {
+                case "license.zalsanix.gr":
+                    await License(ctx, rest);
+                    break;
+                default:
+                    await Http.Send(ctx, 404, "text/plain", "unknown service " + host);
+                    break;
+            }
+        }
+
+        private static async Task License(HttpListenerContext ctx, string rest)
+        {
+            await Http.Body(ctx);
+            var what = rest.EndsWith("/request") ? "Οι αιτήσεις αδειών δεν γίνονται δεκτές εδώ."
+                : "Το κλειδί δεν αναγνωρίστηκε.";
+            await Http.Json(ctx, 403, new JsonObject { ["error"] = what });
+        }
+    }
+}

@@ -1,0 +1,57 @@
+using MyDataDocs.App;
+using MyDataDocs.Core;
+
+namespace MyDataDocs.Tests;
+
+public class ClientTests
+{
+    private static void Fill(Form f, string name, string afm, string user, string key)
+    {
+        Harness.Type(f, "_name", name);
+        Harness.Type(f, "_afm", afm);
+        Harness.Type(f, "_user", user);
+        Harness.Type(f, "_key", key);
+        f.AcceptButton.PerformClick();
+    }
+
+    [Fact]
+    public void ACompanyIsCheckedSavedEncryptedKeptAfterRestartEditedAndDeleted()
+    {
+        var root = Harness.Temp();
+        Harness.Run(() =>
+        {
+            var s = Harness.Services(root);
+            using var main = new MainForm(s);
+            main.Show();
+            Dialogs.Expect(f =>
+            {
+                Fill(f, "", "094014201", "demo", "key-1");           // no name
+                Fill(f, "Δοκιμαστική ΑΕ", "094014201", "demo", "");  // half myDATA pair
+                Fill(f, "Δοκιμαστική ΑΕ", "094014201", "demo", "secret-key-1");
+            });
+            Dialogs.ExpectMessage();
+            Dialogs.ExpectMessage();
+            Harness.Get<UiButton>(main, "_add").PerformClick();
+            Assert.Equal(2, Dialogs.Messages.Count);
+            Assert.All(Dialogs.Messages, m => Assert.Contains("Συμπλήρωσε επωνυμία", m));
+        });
+        Assert.DoesNotContain("secret-key-1", File.ReadAllText(Path.Combine(root, "clients.json")));
+
+        Harness.Run(() =>
+        {
+            var s = Harness.Services(root);   // a restart
+            var kept = Assert.Single(s.Clients.Load());
+            Assert.Equal(("Δοκιμαστική ΑΕ", "094014201", "secret-key-1"), (kept.Name, kept.Afm, kept.SubscriptionKey));
+            using var main = new MainForm(s);
+            main.Show();
+            Dialogs.Expect(f => { Harness.Type(f, "_name", "Νέα Επωνυμία ΑΕ"); f.AcceptButton.PerformClick(); });
+            Harness.Get<ToolStripMenuItem>(main, "_miEdit").PerformClick();
+            var edited = Assert.Single(s.Clients.Load());
+            Assert.Equal((kept.Id, "Νέα Επωνυμία ΑΕ"), (edited.Id, edited.Name));
+
+            Dialogs.ExpectMessage(DialogResult.Yes);
+            Harness.Get<ToolStripMenuItem>(main, "_miDelete").PerformClick();
+            Assert.Empty(s.Clients.Load());
+        });
+    }
+}
