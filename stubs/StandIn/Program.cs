@@ -8,6 +8,13 @@
 // Services:
 //   license.zalsanix.gr  the vendor's licence server. It refuses every request and activation
 //                        (HTTP 403, {"error": "..."}): no licence can be had from a stand-in.
+//   mydatapi.aade.gr/myDATA/, mydataapidev.aade.gr/
+//                        myDATA RequestDocs / RequestTransmittedDocs (PROTOCOLS.md §A) from
+//                        data.json "mydata": the two headers must match a company (401 otherwise);
+//                        RequestDocs gives the invoices whose counterpart is the company,
+//                        RequestTransmittedDocs those it issued; dateFrom/dateTo filter the issue
+//                        date; pageSize invoices a page, continued with nextPartitionKey/nextRowKey.
+//                        A date "M-1/05" is day 5 of the previous month (relative to today).
 using System.Net;
 using System.Text;
 using System.Text.Json;
@@ -83,6 +90,12 @@ namespace StandIn
             {
                 case "license.zalsanix.gr":
                     await License(ctx, rest);
+                    break;
+                case "mydatapi.aade.gr" when rest.StartsWith("/myDATA/"):
+                    await MyData.Handle(ctx, rest.Substring("/myDATA".Length), data["mydata"]!.AsObject());
+                    break;
+                case "mydataapidev.aade.gr":
+                    await MyData.Handle(ctx, rest, data["mydata"]!.AsObject());
                     break;
                 default:
                     await Http.Send(ctx, 404, "text/plain", "unknown service " + host);

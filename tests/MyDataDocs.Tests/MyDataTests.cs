@@ -1,0 +1,100 @@
+using MyDataDocs.App;
+using MyDataDocs.Core;
+
+namespace MyDataDocs.Tests;
+
+public class MyDataTests
+{
+    /// <summary>The data file's first company, kept through the program's own store.</summary>
+    internal static AppServices WithCompany(string key = "demo-key-1", string root = null)
+    {
+        Harness.StandIn();
+        var s = Harness.Services(root);
+        s.Clients.Save(new List<ClientInfo> { new() { Name = "Δοκιμαστική ΑΕ", Afm = "094014201", UserId = "demo", SubscriptionKey = key } });
+        s.Settings.UseDevEndpoint = true;
+        return s;
+    }
+
+    internal static string Kpi(MainForm m, string card) => Harness.Get<string>(Harness.Get<KpiCard>(m, card), "_value");
+
+    internal static decimal[] Footer(MainForm m) => Harness.Get<decimal[]>(Harness.Get<TotalsView>(m, "_totals"), "_values");
+
+    internal static async Task FetchAsync(MainForm main)
+    {
+        Dialogs.ExpectMessage();   // the GSIS warning: no codes in the settings
+        Harness.Get<UiButton>(main, "_fetchOne").PerformClick();
+        await Harness.Until(() => !Harness.Get<bool>(main, "_busy") && Dialogs.Messages.Count > 0);
+    }
+
+    internal static List<DocRecord> Rows(MainForm m, string grid) =>
+        Harness.Get<DataGridView>(m, grid).Rows.Cast<DataGridViewRow>().Select(r => (DocRecord)r.DataBoundItem).ToList();
+
+    [Fact]
+    public void ConnectionTestSaysOkAndWithAWrongKeyShowsTheRefusal()
+    {
+        foreach (var (key, expected) in new[] { ("demo-key-1", "εντάξει"), ("wrong", "απέρριψε") })
+            Harness.Run(async () =>
+            {
+                using var main = new MainForm(WithCompany(key));
+                main.Show();
+                Dialogs.ExpectMessage();
+                Harness.Get<ToolStripMenuItem>(main, "_miTest").PerformClick();
+                await Harness.Until(() => Dialogs.Messages.Count == 1);
+                Assert.Contains(expected, Dialogs.Messages[0]);
+            });
+    }
+
+    [Fact]
+    public void PreviousMonthFillsBothTabsWithKpisAndFooterWithoutCancelledAndWithCreditsSubtracted()
+    {
+        Harness.Run(async () =>
+        {
+            using var main = new MainForm(WithCompany());
+            main.Show();
+            Harness.Get<UiButton[]>(main, "_periods")[1].PerformClick();
+            await FetchAsync(main);
+
+            var income = Rows(main, "_incomeGrid");
+            Assert.Equal(new[] { "101", "102", "103", "104" }, income.Select(d => d.Number).OrderBy(x => x));
+            Assert.True(income.Single(d => d.Number == "104").IsCancelled);
+            Assert.True(income.Single(d => d.Number == "103").IsCredit);
+            Assert.Equal("1.300,00 €", Kpi(main, "_kpiIncome"));
+            Assert.Equal("800,00 €", Kpi(main, "_kpiExpense"));
+            Assert.Equal("216,00 €", Kpi(main, "_kpiVat"));
+            Assert.Equal(new[] { 1300m, 312m, 100m, 1512m }, Footer(main));
+
+            Harness.Get<UiButton>(main, "_tabExpense").PerformClick();
+            var expenses = Rows(main, "_expenseGrid");
+            Assert.Equal(new[] { "55", "7", "9" }, expenses.Select(d => d.Number).OrderBy(x => x));
+            Assert.True(expenses.Single(d => d.Number == "7").SelfTransmitted);
+            Assert.Equal(new[] { 800m, 96m, 0m, 896m }, Footer(main));
+        });
+    }
+
+    [Fact]
+    public void ACustomRangeBringsThatRangeOnlyAndTheChipsSearchAndSortChangeTheRows()
+    {
+        Harness.Run(async () =>
+        {
+            using var main = new MainForm(WithCompany());
+            main.Show();
+            var first = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1);
+            Harness.Get<DateBox>(main, "_from").Value = first.AddMonths(-2);
+            Harness.Get<DateBox>(main, "_to").Value = first.AddMonths(-1).AddDays(9);   // up to day 10 of last month
+            await FetchAsync(main);
+            Assert.Equal(new[] { "101", "102", "90" }, Rows(main, "_incomeGrid").Select(d => d.Number).OrderBy(x => x));
+
+            var chips = Harness.Get<UiButton[]>(main, "_chips");
+            chips[2].PerformClick();   // «Χωρίς PDF»: none of these lacks a link
+            Assert.Empty(Rows(main, "_incomeGrid"));
+            chips[0].PerformClick();
+            Harness.Get<TextBox>(main, "_search").Text = "400000000000102";
+            Assert.Equal("102", Assert.Single(Rows(main, "_incomeGrid")).Number);
+            Harness.Get<TextBox>(main, "_search").Text = "";
+            var grid = Harness.Get<DataGridView>(main, "_incomeGrid");
+            Harness.Call(main, "Grid_Sort", grid, new DataGridViewCellMouseEventArgs(grid.Columns["Net"].Index, -1, 0, 0,
+                new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0)));
+            Assert.Equal(new[] { "102", "90", "101" }, Rows(main, "_incomeGrid").Select(d => d.Number));
+        });
+    }
+}
