@@ -174,8 +174,8 @@ internal sealed class RangeField : Card
         Radius = 9; AutoSize = true; AutoSizeMode = AutoSizeMode.GrowAndShrink;
         Padding = new Padding(4, 1, 4, 1);
         Margin = new Padding(0, 0, 10, 0);
-        var flow = new FlowLayoutPanel { AutoSize = true, WrapContents = false, BackColor = Theme.Surface,
-            Margin = Padding.Empty, Padding = Padding.Empty };
+        var flow = new FlowLayoutPanel { AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, WrapContents = false,
+            BackColor = Theme.Surface, Margin = Padding.Empty, Padding = Padding.Empty };
         var dash = new Label { Text = "–", AutoSize = true, ForeColor = Theme.Muted2, Margin = new Padding(2, 8, 2, 0) };
         from.Margin = to.Margin = Padding.Empty;
         flow.Controls.AddRange(new[] { from, dash, to });

@@ -15,6 +15,9 @@
 //                        RequestTransmittedDocs those it issued; dateFrom/dateTo filter the issue
 //                        date; pageSize invoices a page, continued with nextPartitionKey/nextRowKey.
 //                        A date "M-1/05" is day 5 of the previous month (relative to today).
+//   www1.gsis.gr/wsaade/RgWsPublic2/RgWsPublic2
+//                        GSIS RgWsPublic2 rgWsPublic2AfmMethod (SOAP 1.2, PROTOCOLS.md §B) from
+//                        data.json "gsis": users (user name, password) and registry (ΑΦΜ → name).
 using System.Net;
 using System.Text;
 using System.Text.Json;
@@ -93,6 +96,9 @@ namespace StandIn
                     break;
                 case "mydatapi.aade.gr" when rest.StartsWith("/myDATA/"):
                     await MyData.Handle(ctx, rest.Substring("/myDATA".Length), data["mydata"]!.AsObject());
+                    break;
+                case "www1.gsis.gr" when rest == "/wsaade/RgWsPublic2/RgWsPublic2":
+                    await Gsis.Handle(ctx, data["gsis"]!.AsObject());
                     break;
                 case "mydataapidev.aade.gr":
                     await MyData.Handle(ctx, rest, data["mydata"]!.AsObject());

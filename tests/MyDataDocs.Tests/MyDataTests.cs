@@ -19,11 +19,14 @@ public class MyDataTests
 
     internal static decimal[] Footer(MainForm m) => Harness.Get<decimal[]>(Harness.Get<TotalsView>(m, "_totals"), "_values");
 
-    internal static async Task FetchAsync(MainForm main)
+    /// <summary>«Άντληση»; without GSIS codes the fetch ends with the resolver's warning.</summary>
+    internal static async Task FetchAsync(MainForm main, bool warning = true)
     {
-        Dialogs.ExpectMessage();   // the GSIS warning: no codes in the settings
+        if (warning) Dialogs.ExpectMessage();
+        var fetching = true;
         Harness.Get<UiButton>(main, "_fetchOne").PerformClick();
-        await Harness.Until(() => !Harness.Get<bool>(main, "_busy") && Dialogs.Messages.Count > 0);
+        main.BeginInvoke(new Action(() => fetching = false));
+        await Harness.Until(() => !fetching && !Harness.Get<bool>(main, "_busy") && (!warning || Dialogs.Messages.Count > 0));
     }
 
     internal static List<DocRecord> Rows(MainForm m, string grid) =>
