@@ -18,6 +18,10 @@
 //   www1.gsis.gr/wsaade/RgWsPublic2/RgWsPublic2
 //                        GSIS RgWsPublic2 rgWsPublic2AfmMethod (SOAP 1.2, PROTOCOLS.md §B) from
 //                        data.json "gsis": users (user name, password) and registry (ΑΦΜ → name).
+//   einvoice.provider.example
+//                        the providers' PDF links of the invoices in data.json ("url"): /pdf/…
+//                        answers a PDF of that invoice, /html/… an HTML viewer page, /broken/… an
+//                        HTTP 500; a link that no invoice has is 404.
 using System.Net;
 using System.Text;
 using System.Text.Json;
@@ -100,6 +104,9 @@ namespace StandIn
                 case "www1.gsis.gr" when rest == "/wsaade/RgWsPublic2/RgWsPublic2":
                     await Gsis.Handle(ctx, data["gsis"]!.AsObject());
                     break;
+                case "einvoice.provider.example":
+                    await Provider(ctx, "https://" + host + rest, data["mydata"]!["invoices"]!.AsArray());
+                    break;
                 case "mydataapidev.aade.gr":
                     await MyData.Handle(ctx, rest, data["mydata"]!.AsObject());
                     break;
@@ -107,6 +114,42 @@ namespace StandIn
                     await Http.Send(ctx, 404, "text/plain", "unknown service " + host);
                     break;
             }
+        }
+
+        private static async Task Provider(HttpListenerContext ctx, string url, JsonArray invoices)
+        {
+            var inv = invoices.FirstOrDefault(i => (string)i!["url"] == url);
+            if (inv == null) await Http.Send(ctx, 404, "text/plain", "Not Found");
+            else if (url.Contains("/html/"))
+                await Http.Send(ctx, 200, "text/html; charset=utf-8", $"<html><body><h1>Παραστατικό {inv["series"]}-{inv["aa"]}</h1><p>Προβολή στον πάροχο.</p></body></html>");
+            else if (url.Contains("/broken/")) await Http.Send(ctx, 500, "text/plain", "Internal Server Error");
+            else await Http.SendBytes(ctx, 200, "application/pdf", Pdf($"Invoice {inv["series"]}-{inv["aa"]} MARK {inv["mark"]}"));
+        }
+
+        /// <summary>A one-page PDF with one line of ASCII text, with a correct cross-reference table.</summary>
+        private static byte[] Pdf(string line)
+        {
+            var text = $"BT /F1 14 Tf 72 760 Td ({line}) Tj ET";
+            var objects = new[]
+            {
+                "<< /Type /Catalog /Pages 2 0 R >>",
+                "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
+                "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 595 842] /Contents 4 0 R /Resources << /Font << /F1 5 0 R >> >> >>",
+                $"<< /Length {text.Length} >>\nstream\n{text}\nendstream",
+                "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica >>",
+            };
+            var sb = new StringBuilder("%PDF-1.4\n");
+            var offsets = new List<int>();
+            for (var i = 0; i < objects.Length; i++)
+            {
+                offsets.Add(sb.Length);
+                sb.Append($"{i + 1} 0 obj\n{objects[i]}\nendobj\n");
+            }
+            var xref = sb.Length;
+            sb.Append($"xref\n0 {objects.Length + 1}\n0000000000 65535 f \n");
+            foreach (var o in offsets) sb.Append($"{o:D10} 00000 n \n");
+            sb.Append($"trailer\n<< /Size {objects.Length + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
+            return Encoding.ASCII.GetBytes(sb.ToString());
         }
 
         private static async Task License(HttpListenerContext ctx, string rest)

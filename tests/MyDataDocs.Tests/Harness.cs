@@ -44,6 +44,8 @@ internal static class Harness
             p.StandardError.ReadToEndAsync();
             _services = $"http://127.0.0.1:{port}/";
             Environment.SetEnvironmentVariable(ServiceRouting.Variable, _services);
+            // The Explorer stand-in, as the start command puts it on PATH.
+            Environment.SetEnvironmentVariable("PATH", Path.Combine(RepoRoot, "stubs", "bin") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
             return DataFile;
         }
     }
