@@ -3,25 +3,6 @@ namespace MyDataDocs.Core;
 // Members whose work belongs to the later issues (myDATA, GSIS, PDF/Excel, requests, monthly
 // reports, debts, e-mail, import) and is not written yet.
 
-public sealed class AadeApiException : Exception
-{
-    public AadeApiException(string message) : base(message) { }
-}
-
-public static class TaxisnetSession
-{
-    public static HttpMessageHandler CreateHandler() => throw new NotImplementedException();
-}
-
-public sealed class AadeRequestsClient
-{
-    public AadeRequestsClient(HttpClient http) { }
-    public Task<bool> LoginAsync(string user, string password, CancellationToken ct) => throw new NotImplementedException();
-    public Task GetUserAsync(string afm, CancellationToken ct) => throw new NotImplementedException();
-    public Task<List<AadeRequest>> ListAsync(CancellationToken ct) => throw new NotImplementedException();
-    public static (List<AadeRequest> Merged, int New, int Changed, int Answered) Merge(List<AadeRequest> previous, List<AadeRequest> fresh, DateTime now) => throw new NotImplementedException();
-}
-
 public readonly record struct YearMonth(int Year, int Month)
 {
     public int Index => Year * 12 + Month - 1;

@@ -22,6 +22,13 @@
 //                        the providers' PDF links of the invoices in data.json ("url"): /pdf/…
 //                        answers a PDF of that invoice, /html/… an HTML viewer page, /broken/… an
 //                        HTTP 500; a link that no invoice has is 404.
+//   www1.aade.gr/taxisnet/
+//                        TAXISnet, from data.json "taxisnet": users with password, ΑΦΜ and data.
+//                        POST login (form username, password): 302 to home with a session
+//                        cookie, 401 for wrong codes. Behind it (401 without the cookie):
+//                        GET requests/user?afm=… selects the ΑΦΜ (403 when it is not the user's);
+//                        GET requests/list gives the user's requests as JSON (caseNumber,
+//                        subject, category, status, submitted, updated, messageText, answerText).
 using System.Net;
 using System.Text;
 using System.Text.Json;
@@ -103,6 +110,9 @@ namespace StandIn
                     break;
                 case "www1.gsis.gr" when rest == "/wsaade/RgWsPublic2/RgWsPublic2":
                     await Gsis.Handle(ctx, data["gsis"]!.AsObject());
+                    break;
+                case "www1.aade.gr" when rest.StartsWith("/taxisnet/"):
+                    await Taxisnet.Handle(ctx, rest.Substring("/taxisnet".Length), data["taxisnet"]!.AsObject());
                     break;
                 case "einvoice.provider.example":
                     await Provider(ctx, "https://" + host + rest, data["mydata"]!["invoices"]!.AsArray());
