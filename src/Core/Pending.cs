@@ -3,45 +3,6 @@ namespace MyDataDocs.Core;
 // Members whose work belongs to the later issues (myDATA, GSIS, PDF/Excel, requests, monthly
 // reports, debts, e-mail, import) and is not written yet.
 
-public readonly record struct YearMonth(int Year, int Month)
-{
-    public int Index => Year * 12 + Month - 1;
-    public static YearMonth FromIndex(int index) => new(index / 12, index % 12 + 1);
-    public static bool TryParse(string text, out YearMonth value) => throw new NotImplementedException();
-    public static List<YearMonth> Range(YearMonth from, YearMonth to) => throw new NotImplementedException();
-    public override string ToString() => $"{Month:00}/{Year:0000}";
-}
-
-public enum ReportClientStatus { Available, NoAccess, Failed }
-
-public sealed class ClientReportResult
-{
-    public List<YearMonth> Downloaded { get; } = new();
-    public List<YearMonth> Skipped { get; } = new();
-    public List<YearMonth> NotAvailable { get; } = new();
-    public List<YearMonth> NoFile { get; } = new();
-    public List<string> Errors { get; } = new();
-    public ReportClientStatus Status { get; set; }
-    public string Summary() => throw new NotImplementedException();
-}
-
-public sealed class AadeMonthlyReportApi
-{
-    public AadeMonthlyReportApi(HttpClient http) { }
-}
-
-public static class AadeApiReportRunner
-{
-    public static Task<ClientReportResult> RunClientAsync(AadeMonthlyReportApi api, ClientInfo client, YearMonth from, YearMonth to,
-        string root, bool skipExisting, IProgress<string> log, CancellationToken ct) => throw new NotImplementedException();
-}
-
-public static class MonthlyReportRunner
-{
-    public static Task<ClientReportResult> RunClientAsync(IReportBrowser browser, ClientInfo client, YearMonth from, YearMonth to,
-        string root, bool skipExisting, IProgress<string> log, CancellationToken ct) => throw new NotImplementedException();
-}
-
 public sealed record SelectOption(string Value, string Label);
 
 public enum PageState { OnPage, Navigated, Failed }
@@ -64,19 +25,6 @@ public interface IReportBrowser
     Task<bool> HasDigitalFileAsync(CancellationToken ct);
     Task DownloadDigitalFileAsync(string path, CancellationToken ct);
     Task<PageState> EnsureOnReportsAsync(CancellationToken ct);
-}
-
-public static class ReportPaths
-{
-    public static string DefaultRoot => throw new NotImplementedException();
-    public static string PdfPath(string root, string clientName, YearMonth ym) => throw new NotImplementedException();
-    public static string ClientFolder(string root, string clientName) => throw new NotImplementedException();
-}
-
-public static class ReportZip
-{
-    public static List<string> Collect(string root, IEnumerable<string> clientNames, YearMonth from, YearMonth to) => throw new NotImplementedException();
-    public static int Create(string zipPath, string root, List<string> files) => throw new NotImplementedException();
 }
 
 public sealed class AadeDebtsClient

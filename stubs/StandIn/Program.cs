@@ -29,6 +29,9 @@
 //                        GET requests/user?afm=… selects the ΑΦΜ (403 when it is not the user's);
 //                        GET requests/list gives the user's requests as JSON (caseNumber,
 //                        subject, category, status, submitted, updated, messageText, answerText).
+//                        GET reports/months?year=Y: [{"month": M, "file": true|false}] for the
+//                        months offered ("reports": {"Y": {"M": file}}); a month not listed is not
+//                        offered. GET reports/pdf?year=Y&month=M: that month's PDF (404 without file).
 using System.Net;
 using System.Text;
 using System.Text.Json;
@@ -137,7 +140,7 @@ namespace StandIn
         }
 
         /// <summary>A one-page PDF with one line of ASCII text, with a correct cross-reference table.</summary>
-        private static byte[] Pdf(string line)
+        public static byte[] Pdf(string line)
         {
             var text = $"BT /F1 14 Tf 72 760 Td ({line}) Tj ET";
             var objects = new[]
