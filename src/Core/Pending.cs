@@ -27,54 +27,6 @@ public interface IReportBrowser
     Task<PageState> EnsureOnReportsAsync(CancellationToken ct);
 }
 
-public sealed class AadeDebtsClient
-{
-    public AadeDebtsClient(HttpClient http) { }
-    public Task<DebtsResult> FetchAsync(ClientInfo c, IProgress<(int Percent, string Message)> progress, CancellationToken ct) => throw new NotImplementedException();
-}
-
-public sealed class KeaoClient
-{
-    public KeaoClient(HttpClient http) { }
-    public Task<KeaoResult> FetchAsync(ClientInfo c, IProgress<(int Percent, string Message)> progress, CancellationToken ct) => throw new NotImplementedException();
-}
-
-public static class AadeDebts
-{
-    public static string Fmt(decimal amount) => throw new NotImplementedException();
-    public static int MarkNew(DebtsResult fresh, DebtsResult previous) => throw new NotImplementedException();
-    public static DebtsResult ParseSaved(string freeHtml, string settledHtml, string afm) => throw new NotImplementedException();
-}
-
-public static class Keao
-{
-    public static DateTime? ParseDate(string text) => throw new NotImplementedException();
-}
-
-public static class DebtsPdf
-{
-    public static string FooterNote { get; set; } = "";
-    public static void Save(DebtsResult r, ClientInfo c, string path) => throw new NotImplementedException();
-    public static void SaveKeao(KeaoResult r, ClientInfo c, string path) => throw new NotImplementedException();
-    public static string FileName(ClientInfo c, DebtsResult r) => throw new NotImplementedException();
-    public static string KeaoFileName(ClientInfo c, KeaoResult r) => throw new NotImplementedException();
-}
-
-public static partial class Mailer
-{
-    public static Task<(List<OutgoingEmail> Sent, List<string> Failed)> SendAsync(EmailSettings settings, IReadOnlyList<OutgoingEmail> mails,
-        IProgress<string> progress = null, CancellationToken ct = default) => throw new NotImplementedException();
-    public static string Friendly(Exception ex) => throw new NotImplementedException();
-}
-
-public static class EmailComposer
-{
-    public static string LogKey(DebtItem d) => throw new NotImplementedException();
-    public static OutgoingEmail Debts(AppSettings s, ClientInfo c, DebtsResult aade, KeaoResult keao, List<string> pdfs, bool onlyNew, SentLog log) => throw new NotImplementedException();
-    public static OutgoingEmail Monthly(AppSettings s, ClientInfo c, YearMonth month, string pdfPath) => throw new NotImplementedException();
-    public static OutgoingEmail RequestAnswer(AppSettings s, ClientInfo c, AadeRequest r) => throw new NotImplementedException();
-}
-
 public enum ImportAction { New, Update, Skip }
 public enum ImportStatus { Ok, Warning, Error }
 public enum MyDataCheck { Pending, Ok, NotOk, Unchecked }

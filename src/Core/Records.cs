@@ -102,5 +102,5 @@ public sealed class KeaoResult
     public decimal Unregulated { get; set; }
 
     /// <summary>Marks the items that the previous result did not have; gives their count.</summary>
-    public static int MarkNew(KeaoResult fresh, KeaoResult previous) => throw new NotImplementedException();
+    public static int MarkNew(KeaoResult fresh, KeaoResult previous) => AadeDebts.Mark(fresh.Items, previous?.Items);
 }

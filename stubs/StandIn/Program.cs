@@ -32,6 +32,16 @@
 //                        GET reports/months?year=Y: [{"month": M, "file": true|false}] for the
 //                        months offered ("reports": {"Y": {"M": file}}); a month not listed is not
 //                        offered. GET reports/pdf?year=Y&month=M: that month's PDF (404 without file).
+//                        GET debts/free?afm=… and debts/settled?afm=…: the AADE debt pages as HTML
+//                        ("debts"): <span class="afm">, a <table class="debts"> with a header row
+//                        (Είδος οφειλής or Ρύθμιση, [Ρυθμιζόμενο Ποσό Βασικής], Ποσό, Ημ/νία λήξης,
+//                        Ταυτότητα οφειλής); the settlements page carries id="displayArrangement" and
+//                        a <table class="installments" data-for="code"> per settlement.
+//   www.e-efka.gov.gr/keao/debts?amka=…|ame=…
+//                        KEAO debts as JSON ({"agencies": [...], "items": [{agency, title, amount,
+//                        due, paymentCode, regulated, installments}]}) from the user's "keao",
+//                        behind the same TAXISnet session; 404 for another ΑΜΚΑ/ΑΜΕ.
+//                        A date "D+10" is ten days from today.
 using System.Net;
 using System.Text;
 using System.Text.Json;
@@ -116,6 +126,9 @@ namespace StandIn
                     break;
                 case "www1.aade.gr" when rest.StartsWith("/taxisnet/"):
                     await Taxisnet.Handle(ctx, rest.Substring("/taxisnet".Length), data["taxisnet"]!.AsObject());
+                    break;
+                case "www.e-efka.gov.gr" when rest.StartsWith("/keao/"):
+                    await Taxisnet.Keao(ctx, rest.Substring("/keao".Length), data["taxisnet"]!.AsObject());
                     break;
                 case "einvoice.provider.example":
                     await Provider(ctx, "https://" + host + rest, data["mydata"]!["invoices"]!.AsArray());

@@ -30,8 +30,7 @@ internal static partial class Taxisnet
             ctx.Response.Close();
             return;
         }
-        var session = ctx.Request.Cookies[Cookie]?.Value;
-        var me = session != null && Sessions.TryGetValue(session, out var name) ? users.First(u => (string)u["user"] == name) : null;
+        var me = User(ctx, users);
         if (me == null)
         {
             await Http.Send(ctx, 401, "text/plain", "login required");
@@ -54,6 +53,12 @@ internal static partial class Taxisnet
                 if (!await Extra(ctx, path, me)) await Http.Send(ctx, 404, "text/plain", "Not Found");
                 break;
         }
+    }
+
+    private static JsonObject User(HttpListenerContext ctx, List<JsonObject> users)
+    {
+        var session = ctx.Request.Cookies[Cookie]?.Value;
+        return session != null && Sessions.TryGetValue(session, out var name) ? users.First(u => (string)u["user"] == name) : null;
     }
 
     /// <summary>The debts and monthly reports paths; false when the path is none of them.</summary>

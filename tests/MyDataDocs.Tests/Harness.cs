@@ -126,6 +126,14 @@ internal static class Harness
         o.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)!.Invoke(o, args);
 
     public static void Type(object form, string field, string text) => Get<TextBox>(form, field).Text = text;
+
+    /// <summary>Answers Mono's file dialog: the path in the file-name box, then Save or Open.</summary>
+    public static void ChooseFile(Form f, string path)
+    {
+        var controls = f.Controls.Cast<Control>().ToList();
+        controls.Last(c => c.GetType() == typeof(ComboBox)).Text = path;
+        ((Button)controls.First(c => c is Button && (c.Text == "Save" || c.Text == "Open"))).PerformClick();
+    }
 }
 
 /// <summary>The modal dialogs a test expects, answered in order. A message box is recorded in
