@@ -43,6 +43,7 @@ internal static class Harness
             p.StandardOutput.ReadToEndAsync();
             p.StandardError.ReadToEndAsync();
             _services = $"http://127.0.0.1:{port}/";
+            SmtpPort = port + 1;
             Environment.SetEnvironmentVariable(ServiceRouting.Variable, _services);
             // The Explorer stand-in, as the start command puts it on PATH.
             Environment.SetEnvironmentVariable("PATH", Path.Combine(RepoRoot, "stubs", "bin") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
@@ -51,6 +52,12 @@ internal static class Harness
     }
 
     public static string DataFile { get; private set; }
+
+    /// <summary>The stand-in's SMTP port with implicit TLS; the next one is STARTTLS.</summary>
+    public static int SmtpPort { get; private set; }
+
+    /// <summary>Where the stand-in's SMTP server writes what it receives.</summary>
+    public static string MailFolder => Path.Combine(Path.GetDirectoryName(DataFile), "mail");
 
     public static string Temp()
     {
@@ -102,7 +109,9 @@ internal static class Harness
                 Dialogs.Reset();
             }
         }));
-        if (!done.Task.Wait(TimeSpan.FromSeconds(120))) throw new TimeoutException("test body did not finish");
+        if (!done.Task.Wait(TimeSpan.FromSeconds(120)))
+            throw new TimeoutException("test body did not finish; open: " + string.Join(", ",
+                Application.OpenForms.Cast<Form>().Select(f => $"{f.GetType().Name} «{f.Text}»")) + "; messages: " + string.Join(" | ", Dialogs.Messages));
         done.Task.GetAwaiter().GetResult();
     }
 
@@ -155,7 +164,8 @@ internal static class Dialogs
     {
         foreach (var f in Application.OpenForms.Cast<Form>().ToList())
         {
-            if (!f.Modal || !f.Visible || Seen.Contains(f)) continue;
+            // BeginInvoke needs the window handle; a dialog still being created waits for the next tick.
+            if (!f.Modal || !f.Visible || !f.IsHandleCreated || Seen.Contains(f)) continue;
             Action<Form> next;
             lock (Pending)
             {
