@@ -3,6 +3,32 @@ using System.IO.Compression;
 
 namespace MyDataDocs.Core;
 
+/// <summary>An option of the year or month list on the AADE reports page.</summary>
+public sealed record SelectOption(string Value, string Label);
+
+public enum PageState { OnPage, Navigated, Failed }
+
+public sealed class ReportBrowserException : Exception
+{
+    public ReportBrowserException(string message) : base(message) { }
+    public ReportBrowserException(string message, Exception inner) : base(message, inner) { }
+}
+
+/// <summary>The AADE «Μηνιαίες Αναφορές» page as the browser runner drives it.</summary>
+public interface IReportBrowser
+{
+    Task ResetSessionAsync(CancellationToken ct);
+    Task<bool> LoginAsync(string username, string password, CancellationToken ct);
+    Task OpenReportsAsync(CancellationToken ct);
+    Task<IReadOnlyList<SelectOption>> GetYearOptionsAsync(CancellationToken ct);
+    Task<IReadOnlyList<SelectOption>> GetMonthOptionsAsync(CancellationToken ct);
+    Task SelectYearAsync(SelectOption o, CancellationToken ct);
+    Task SelectMonthAsync(SelectOption o, CancellationToken ct);
+    Task<bool> HasDigitalFileAsync(CancellationToken ct);
+    Task DownloadDigitalFileAsync(string path, CancellationToken ct);
+    Task<PageState> EnsureOnReportsAsync(CancellationToken ct);
+}
+
 /// <summary>A calendar month; Index counts months so that Index - 1 is the month before.</summary>
 public readonly record struct YearMonth(int Year, int Month)
 {
