@@ -123,8 +123,7 @@ public sealed class AadeDebtsClient
     public async Task<DebtsResult> FetchAsync(ClientInfo c, IProgress<(int Percent, string Message)> progress, CancellationToken ct)
     {
         progress?.Report((0, "σύνδεση TAXISnet…"));
-        if (!await TaxisnetSession.LoginAsync(_http, c.TaxisUsername.Trim(), c.TaxisPassword, ct))
-            throw new AadeApiException("Λάθος όνομα χρήστη ή κωδικός TAXISnet.");
+        await TaxisnetSession.LoginAsync(_http, c, ct);
         var afm = Uri.EscapeDataString(c.Afm.Trim());
         progress?.Report((30, "οφειλές εκτός ρύθμισης…"));
         var free = System.Text.Encoding.UTF8.GetString(await TaxisnetSession.GetBytesAsync(_http, "debts/free?afm=" + afm, ct));
@@ -147,8 +146,7 @@ public sealed class KeaoClient
     public async Task<KeaoResult> FetchAsync(ClientInfo c, IProgress<(int Percent, string Message)> progress, CancellationToken ct)
     {
         progress?.Report((0, "σύνδεση TAXISnet…"));
-        if (!await TaxisnetSession.LoginAsync(_http, c.TaxisUsername.Trim(), c.TaxisPassword, ct))
-            throw new AadeApiException("Λάθος όνομα χρήστη ή κωδικός TAXISnet.");
+        await TaxisnetSession.LoginAsync(_http, c, ct);
         progress?.Report((50, "οφειλές ΚΕΑΟ…"));
         var query = c.Amka.Trim().Length > 0 ? "amka=" + Uri.EscapeDataString(c.Amka.Trim()) : "ame=" + Uri.EscapeDataString(c.Ame.Trim());
         using var resp = await _http.GetAsync(Base + "debts?" + query, ct);

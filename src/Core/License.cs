@@ -88,7 +88,10 @@ public sealed class LicenseClient
         }
         catch (Exception) { return LicenseState.None; }
         try { return await CheckAsync(key, ct); }
-        catch (LicenseException ex) { return new LicenseState(null, ex.Message); }
+        catch (Exception ex) when (ex is LicenseException or OperationCanceledException)
+        {
+            return new LicenseState(null, ex is LicenseException ? ex.Message : "Ο διακομιστής αδειών δεν απάντησε.");
+        }
     }
 
     private async Task<LicenseState> CheckAsync(string key, CancellationToken ct)
@@ -97,7 +100,9 @@ public sealed class LicenseClient
         {
             ["product"] = Edition.Name, ["key"] = key, ["machine"] = Environment.MachineName,
         }, ct);
-        var info = doc.RootElement.GetProperty("license").Deserialize<LicenseInfo>();
+        if (doc.RootElement.ValueKind != JsonValueKind.Object || !doc.RootElement.TryGetProperty("license", out var lic))
+            throw new LicenseException("Ο διακομιστής αδειών έστειλε απάντηση που δεν διαβάζεται.");
+        var info = lic.Deserialize<LicenseInfo>();
         info.Key = key;
         return Edition.Accepts(info) ? new LicenseState(info, "") : new LicenseState(null, Edition.NotForThisEdition);
     }

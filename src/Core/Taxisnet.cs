@@ -31,6 +31,13 @@ public static class TaxisnetSession
         return true;
     }
 
+    /// <summary>The client's login; wrong codes end the client's fetch with the user's message.</summary>
+    public static async Task LoginAsync(HttpClient http, ClientInfo c, CancellationToken ct)
+    {
+        if (!await LoginAsync(http, c.TaxisUsername.Trim(), c.TaxisPassword, ct))
+            throw new AadeApiException("Λάθος όνομα χρήστη ή κωδικός TAXISnet.");
+    }
+
     /// <summary>A call behind the login, read as JSON.</summary>
     public static async Task<T> GetJsonAsync<T>(HttpClient http, string path, CancellationToken ct)
     {
