@@ -63,12 +63,15 @@ public sealed class LicenseClient
     public LicenseClient(HttpClient http, AppPaths paths) { _http = http; _paths = paths; }
 
     /// <summary>Sends a licence request for the packages; gives the server's reply text.</summary>
-    public Task<string> RequestAsync(string holder, string afm, string email, IEnumerable<string> packages, CancellationToken ct) =>
-        PostAsync("request", new Dictionary<string, object>
+    public async Task<string> RequestAsync(string holder, string afm, string email, IEnumerable<string> packages, CancellationToken ct)
+    {
+        var doc = await PostAsync("request", new Dictionary<string, object>
         {
             ["product"] = Edition.Name, ["holder"] = holder, ["afm"] = afm, ["email"] = email,
             ["packages"] = packages.ToArray(), ["machine"] = Environment.MachineName,
-        }, ct).ContinueWith(t => t.Result.RootElement.TryGetProperty("message", out var m) ? m.GetString() : "", ct);
+        }, ct);
+        return doc.RootElement.TryGetProperty("message", out var m) ? m.GetString() : "";
+    }
 
     /// <summary>Activates a key; on success the key is kept for the next start.</summary>
     public async Task<LicenseState> ActivateAsync(string key, CancellationToken ct)

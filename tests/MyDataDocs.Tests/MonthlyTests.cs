@@ -52,11 +52,15 @@ public class MonthlyTests
             Assert.Equal((0, 2), (demo.Downloaded.Count, demo.Skipped.Count));
             Assert.Single(Dialogs.Messages);
 
-            var files = ReportZip.Collect(root, clients.Select(c => c.Name).Append("Χωρίς φάκελο"), Jan, Apr);
             var zip = Path.Combine(Harness.Temp(), "period.zip");
-            Assert.Equal(6, ReportZip.Create(zip, root, files));
+            Dialogs.Expect(f => Harness.ChooseFile(f, zip));
+            Harness.Get<UiButton>(v, "_zip").PerformClick();
             using (var z = ZipFile.OpenRead(zip))
+            {
+                Assert.Equal(6, z.Entries.Count);   // 2 + 4 reports of 01–04/2025
                 Assert.Contains("Δεύτερη ΟΕ/2025/01_2025.pdf", z.Entries.Select(e => e.FullName));
+            }
+            Assert.Empty(ReportZip.Collect(root, new[] { "Χωρίς φάκελο" }, Jan, Apr));
             host.Dispose();
         });
     }

@@ -100,4 +100,24 @@ public class MyDataTests
             Assert.Equal(new[] { "102", "90", "101" }, Rows(main, "_incomeGrid").Select(d => d.Number));
         });
     }
+
+    [Fact]
+    public async Task EachSideComesFromItsCallAndMergeKeepsTheSideNotFetched()
+    {
+        var s = WithCompany();
+        var c = s.Clients.Load().Single();
+        var first = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1).AddMonths(-1);
+        Task<FetchResult> fetch(FetchSides sides) => DocService.FetchAsync(s.MyData(c), c, first, first.AddMonths(1).AddDays(-1), CancellationToken.None, null, sides);
+        var both = await fetch(FetchSides.Both);
+        var expenses = await fetch(FetchSides.ExpenseOnly);
+        Assert.Equal(new[] { "55", "9" }, expenses.Expenses.Select(d => d.Number).OrderBy(x => x));   // no 14.x of its own
+        Assert.Empty(expenses.Income);
+        var merged = DocService.Merge(both, await fetch(FetchSides.IncomeOnly), FetchSides.IncomeOnly);
+        Assert.Same(both.Expenses, merged.Expenses);
+        Assert.Equal(4, merged.Income.Count);
+        var bad = new MyDataClient(s.Http, "https://mydataapidev.aade.gr/", "demo", "wrong", s.Log);
+        await Assert.ThrowsAsync<MyDataAuthException>(() => bad.TestConnectionAsync(CancellationToken.None));
+        var missing = new MyDataClient(s.Http, "https://mydataapidev.aade.gr/nothing/", "demo", "demo-key-1", s.Log);
+        Assert.Contains("HTTP 404", (await Assert.ThrowsAsync<MyDataException>(() => missing.TestConnectionAsync(CancellationToken.None))).Message);
+    }
 }

@@ -18,10 +18,14 @@ public class StartTests
             using (var form = new LicenseForm(s.Paths, state, true))
             {
                 form.Show();
+                var message = Harness.Get<Label>(form, "_message");
+                Harness.Type(form, "_holder", "Δοκιμαστική ΑΕ");
+                Harness.Type(form, "_email", "info@dokimastiki.example");
+                Harness.Get<Button>(form, "_request").PerformClick();
+                await Harness.Until(() => message.Text.Contains("αρνήθηκε"), 20, () => message.Text);
                 Harness.Type(form, "_key", "AAAA-BBBB-CCCC");
                 Harness.Get<Button>(form, "_activate").PerformClick();
-                var message = Harness.Get<Label>(form, "_message");
-                await Harness.Until(() => message.Text.Contains("αρνήθηκε"), 20, () => message.Text);
+                await Harness.Until(() => message.Text.Contains("Το κλειδί δεν αναγνωρίστηκε"), 20, () => message.Text);
                 Assert.False(form.Result.Ok);
                 Assert.False(File.Exists(s.Paths.LicenseFile));
             }
