@@ -69,7 +69,7 @@ internal sealed class DebtsView : UserControl, ISectionView
         _kNew = new KpiCard("ΝΕΕΣ");
         _kDue = new KpiCard("ΛΗΓΟΥΝ ΣΕ Ε’ERA");
 
-        _grid = new DataGridView();
+        _grid = ViewKit.Grid();
         _inst = ViewKit.Grid();
         _hist = ViewKit.Grid();
 
