@@ -6,7 +6,8 @@ cd "$(dirname "$0")/.."
 port=${PORT:-8790}
 dotnet build src/MyDataDocs.csproj -nologo -v q || exit 1
 dotnet build stubs/StandIn/StandIn.csproj -nologo -v q || exit 1
-dotnet stubs/StandIn/bin/Debug/net10.0/StandIn.dll --port "$port" &
+# SMTP on the standard ports, so the e-mail settings' presets (465 SSL, 587 STARTTLS) reach it.
+dotnet stubs/StandIn/bin/Debug/net10.0/StandIn.dll --port "$port" --smtp-tls 465 --smtp-starttls 587 &
 standin=$!
 trap 'kill $standin 2>/dev/null' EXIT
 sleep 1

@@ -253,6 +253,16 @@ public sealed class ServiceRouting : DelegatingHandler
         return string.IsNullOrWhiteSpace(v) ? inner : new ServiceRouting(inner, new Uri(v.TrimEnd('/') + "/"));
     }
 
+    /// <summary>The SMTP server to connect to: this machine (the services' host) when the setting is there.
+    /// A loopback address is named "localhost", the name TLS certificates on this machine carry.</summary>
+    public static string SmtpHost(string host)
+    {
+        var v = Environment.GetEnvironmentVariable(Variable);
+        if (string.IsNullOrWhiteSpace(v)) return host;
+        var routed = new Uri(v).Host;
+        return System.Net.IPAddress.TryParse(routed, out var ip) && System.Net.IPAddress.IsLoopback(ip) ? "localhost" : routed;
+    }
+
     /// <summary>The address a real one is sent to (unchanged when it is already the routed one).</summary>
     public Uri Route(Uri u) => u.Host == _base.Host && u.Port == _base.Port ? u
         : new Uri(_base, u.Host + u.PathAndQuery);

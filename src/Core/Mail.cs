@@ -15,7 +15,7 @@ public static partial class Mailer
         var sent = new List<OutgoingEmail>();
         var failed = new List<string>();
         using var smtp = new SmtpClient { Timeout = 60000 };
-        await smtp.ConnectAsync(settings.Host.Trim(), settings.Port,
+        await smtp.ConnectAsync(ServiceRouting.SmtpHost(settings.Host.Trim()), settings.Port,
             settings.Security == SmtpSecurity.Ssl ? SecureSocketOptions.SslOnConnect : SecureSocketOptions.StartTls, ct);
         if (settings.User.Trim().Length > 0) await smtp.AuthenticateAsync(settings.User.Trim(), settings.Password, ct);
         var i = 0;

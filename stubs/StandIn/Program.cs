@@ -3,9 +3,10 @@
 // as /HOST/PATH, and the first path segment picks the service. Every answer is worked out from
 // data.json (or the file given with --data), read again on each request so that edits show at once.
 //
-//   dotnet StandIn.dll [--port 8790] [--data data.json] [--mail folder]
+//   dotnet StandIn.dll [--port 8790] [--data data.json] [--mail folder] [--smtp-tls P] [--smtp-starttls P]
 //
-// SMTP (SmtpServer package): implicit TLS on PORT+1 and STARTTLS on PORT+2, both requiring a login
+// SMTP (SmtpServer package): implicit TLS on PORT+1 and STARTTLS on PORT+2 (or the ports given; the
+// program connects to this machine on the port of its e-mail settings), both requiring a login
 // from data.json "smtp" users; every message is written as a .eml file to the mail folder (default
 // "mail" beside the data file). The TLS certificate is the one stubs/smtp-cert.sh makes and trusts on
 // this machine ($MYDATADOCS_STANDIN_CERT, default ~/.mydatadocs-standin/smtp.pfx); without it the
@@ -56,18 +57,22 @@ using System.Text.Json.Nodes;
 var port = 8790;
 var dataPath = Path.Combine(AppContext.BaseDirectory, "data.json");
 string mail = null;
+int? smtpTls = null, smtpStartTls = null;
 for (var i = 0; i + 1 < args.Length; i += 2)
 {
     if (args[i] == "--port") port = int.Parse(args[i + 1]);
     else if (args[i] == "--data") dataPath = Path.GetFullPath(args[i + 1]);
     else if (args[i] == "--mail") mail = Path.GetFullPath(args[i + 1]);
+    else if (args[i] == "--smtp-tls") smtpTls = int.Parse(args[i + 1]);
+    else if (args[i] == "--smtp-starttls") smtpStartTls = int.Parse(args[i + 1]);
 }
 
 var listener = new HttpListener();
 listener.Prefixes.Add($"http://127.0.0.1:{port}/");
 listener.Start();
 Console.WriteLine($"stand-in listening on http://127.0.0.1:{port}/ (data {dataPath})");
-Console.WriteLine(await StandIn.Smtp.StartAsync(port, dataPath, mail ?? Path.Combine(Path.GetDirectoryName(dataPath)!, "mail")));
+Console.WriteLine(await StandIn.Smtp.StartAsync(smtpTls ?? port + 1, smtpStartTls ?? port + 2, dataPath,
+    mail ?? Path.Combine(Path.GetDirectoryName(dataPath)!, "mail")));
 
 while (true)
 {

@@ -11,7 +11,7 @@ namespace StandIn;
 /// <summary>An SMTP server on loopback with TLS on both kinds of port and a user/password check.</summary>
 internal static class Smtp
 {
-    public static async Task<string> StartAsync(int port, string dataPath, string folder)
+    public static async Task<string> StartAsync(int tls, int startTls, string dataPath, string folder)
     {
         var certPath = Environment.GetEnvironmentVariable("MYDATADOCS_STANDIN_CERT")
             ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".mydatadocs-standin", "smtp.pfx");
@@ -20,9 +20,9 @@ internal static class Smtp
         Directory.CreateDirectory(folder);
         var options = new SmtpServerOptionsBuilder()
             .ServerName("localhost")
-            .Endpoint(b => b.Endpoint(new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, port + 1)).IsSecure(true)
+            .Endpoint(b => b.Endpoint(new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, tls)).IsSecure(true)
                 .AuthenticationRequired(true).AllowUnsecureAuthentication(false).Certificate(cert))
-            .Endpoint(b => b.Endpoint(new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, port + 2)).IsSecure(false)
+            .Endpoint(b => b.Endpoint(new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, startTls)).IsSecure(false)
                 .AuthenticationRequired(true).AllowUnsecureAuthentication(false).Certificate(cert))
             .Build();
         var services = new SmtpServer.ComponentModel.ServiceProvider();
@@ -31,7 +31,7 @@ internal static class Smtp
         var server = new SmtpServer.SmtpServer(options, services);
         _ = server.StartAsync(CancellationToken.None);
         await Task.Delay(200);
-        return $"smtp on 127.0.0.1:{port + 1} (TLS) and :{port + 2} (STARTTLS), mail to {folder}";
+        return $"smtp on 127.0.0.1:{tls} (TLS) and :{startTls} (STARTTLS), mail to {folder}";
     }
 
     private sealed class Store(string folder) : MessageStore

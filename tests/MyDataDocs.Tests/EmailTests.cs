@@ -24,7 +24,7 @@ public class EmailTests
 
     internal static EmailSettings Account(int port, SmtpSecurity security = SmtpSecurity.Ssl, string password = "mail-pass-1") => new()
     {
-        Host = "localhost", Port = port, Security = security, User = Office, Password = password,
+        Host = "smtp.logistirio.example", Port = port, Security = security, User = Office, Password = password,
         FromName = "Λογιστικό Γραφείο", FromEmail = Office, BccMe = true, Signature = "Γιάννης Λογιστής",
     };
 
@@ -43,7 +43,7 @@ public class EmailTests
                 {
                     Harness.Get<RadioButton>(f, "_other").Checked = true;
                     Harness.Type(f, "_fromEmail", Office);
-                    Harness.Type(f, "_host", "localhost");
+                    Harness.Type(f, "_host", "smtp.logistirio.example");
                     Harness.Get<ComboBox>(f, "_security").SelectedIndex = security;
                     Harness.Get<NumericUpDown>(f, "_port").Value = port;
                     Harness.Type(f, "_user", Office);
