@@ -8,6 +8,7 @@ dotnet build tests/MyDataDocs.Tests/MyDataDocs.Tests.csproj -nologo -v q || exit
 packages=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')
 runner="$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 results=$(mktemp)
+rm -rf "${TMPDIR:-/tmp}/mdd-tests"   # the data folders of the previous run
 export MONO_IOMAP=all
 run=(mono "$runner" tests/MyDataDocs.Tests/bin/Debug/net48/MyDataDocs.Tests.dll -noshadow -xml "$results" "$@")
 if [ -z "${DISPLAY:-}" ]; then xvfb-run -a -s "-screen 0 1600x1000x24" "${run[@]}"; else "${run[@]}"; fi

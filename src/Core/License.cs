@@ -105,7 +105,9 @@ public sealed class LicenseClient
         }, ct);
         if (doc.RootElement.ValueKind != JsonValueKind.Object || !doc.RootElement.TryGetProperty("license", out var lic))
             throw new LicenseException("Ο διακομιστής αδειών έστειλε απάντηση που δεν διαβάζεται.");
-        var info = lic.Deserialize<LicenseInfo>();
+        LicenseInfo info;
+        try { info = lic.Deserialize<LicenseInfo>(); }
+        catch (JsonException) { throw new LicenseException("Ο διακομιστής αδειών έστειλε απάντηση που δεν διαβάζεται."); }
         info.Key = key;
         return Edition.Accepts(info) ? new LicenseState(info, "") : new LicenseState(null, Edition.NotForThisEdition);
     }
