@@ -101,7 +101,7 @@ public sealed class PdfDownloader
         d.PdfNote = note;
     }
 
-    private static bool StartsAsPdf(byte[] b) => b.Length >= 5 && b[0] == '%' && b[1] == 'P' && b[2] == 'D' && b[3] == 'F' && b[4] == '-';
+    internal static bool StartsAsPdf(byte[] b) => b.Length >= 5 && b[0] == '%' && b[1] == 'P' && b[2] == 'D' && b[3] == 'F' && b[4] == '-';
 
     /// <summary>The file exists and starts with "%PDF-"; never throws.</summary>
     public static bool FileIsPdf(string path)

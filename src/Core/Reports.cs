@@ -102,7 +102,8 @@ public static class ReportZip
         using var zip = new ZipArchive(File.Create(zipPath), ZipArchiveMode.Create);
         foreach (var f in files)
         {
-            var name = Path.GetFullPath(f).StartsWith(full) ? Path.GetFullPath(f).Substring(full.Length) : Path.GetFileName(f);
+            var path = Path.GetFullPath(f);
+            var name = path.StartsWith(full) ? path.Substring(full.Length) : Path.GetFileName(f);
             using var entry = zip.CreateEntry(name.Replace(Path.DirectorySeparatorChar, '/')).Open();
             using var src = File.OpenRead(f);
             src.CopyTo(entry);
@@ -136,7 +137,7 @@ public sealed class AadeMonthlyReportApi
     public async Task DownloadAsync(YearMonth ym, string path, CancellationToken ct)
     {
         var bytes = await TaxisnetSession.GetBytesAsync(_http, $"reports/pdf?year={ym.Year}&month={ym.Month}", ct);
-        if (bytes.Length < 5 || bytes[0] != '%' || bytes[1] != 'P') throw new AadeApiException("Η ΑΑΔΕ δεν έστειλε PDF.");
+        if (!PdfDownloader.StartsAsPdf(bytes)) throw new AadeApiException("Η ΑΑΔΕ δεν έστειλε PDF.");
         Directory.CreateDirectory(Path.GetDirectoryName(path));
         File.WriteAllBytes(path, bytes);
     }
