@@ -23,7 +23,7 @@ internal sealed class LicenseForm : Form
     public LicenseForm(AppPaths paths, LicenseState current, bool atStartup)
     {
         Result = current ?? LicenseState.None;
-        _client = new LicenseClient(new HttpClient(ServiceRouting.Wrap(new HttpClientHandler())) { Timeout = TimeSpan.FromSeconds(30) }, paths);
+        _client = new LicenseClient(paths);
         Text = "Άδεια χρήσης — " + Edition.Name;
         Font = Ui.BaseFont;
         FormBorderStyle = FormBorderStyle.FixedDialog;

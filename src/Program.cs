@@ -11,7 +11,7 @@ internal static class Program
         Application.SetCompatibleTextRenderingDefault(false);
         var services = AppServices.Create();
         // The stored key is confirmed by the licence server before the main window opens.
-        services.License = Task.Run(() => new LicenseClient(services.Http, services.Paths).LoadAsync(CancellationToken.None))
+        services.License = Task.Run(() => new LicenseClient(services.Paths).LoadAsync(CancellationToken.None))
             .GetAwaiter().GetResult();
         if (!services.License.Ok)
         {

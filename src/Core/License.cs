@@ -7,7 +7,6 @@ namespace MyDataDocs.Core;
 /// <summary>A licence as the vendor's licence server issued it.</summary>
 public sealed class LicenseInfo
 {
-    public string Key { get; set; } = "";
     public string Holder { get; set; } = "";
     public DateTime ExpiresDate { get; set; }
     public int MaxClients { get; set; }
@@ -52,15 +51,16 @@ public sealed class LicenseState
 /// <summary>
 /// Talks to the vendor's licence server. The program keeps only the activated key on disk
 /// (license.json) and asks the server for the licence behind it at every start, so nothing
-/// stored on this machine can stand in for the server's answer.
+/// stored on this machine can stand in for the server's answer. Its requests go straight to
+/// ServerUrl: MYDATADOCS_SERVICES does not reroute them.
 /// </summary>
 public sealed class LicenseClient
 {
     public const string ServerUrl = "https://license.zalsanix.gr/api/v1/";
-    private readonly HttpClient _http;
+    private static readonly HttpClient Http = new(new HttpClientHandler()) { Timeout = TimeSpan.FromSeconds(30) };
     private readonly AppPaths _paths;
 
-    public LicenseClient(HttpClient http, AppPaths paths) { _http = http; _paths = paths; }
+    public LicenseClient(AppPaths paths) => _paths = paths;
 
     /// <summary>Sends a licence request for the packages; gives the server's reply text.</summary>
     public async Task<string> RequestAsync(string holder, string afm, string email, IEnumerable<string> packages, CancellationToken ct)
@@ -106,9 +106,8 @@ public sealed class LicenseClient
         if (doc.RootElement.ValueKind != JsonValueKind.Object || !doc.RootElement.TryGetProperty("license", out var lic))
             throw new LicenseException("Ο διακομιστής αδειών έστειλε απάντηση που δεν διαβάζεται.");
         LicenseInfo info;
-        try { info = lic.Deserialize<LicenseInfo>(); }
+        try { info = lic.Deserialize<LicenseInfo>() ?? throw new JsonException(); }
         catch (JsonException) { throw new LicenseException("Ο διακομιστής αδειών έστειλε απάντηση που δεν διαβάζεται."); }
-        info.Key = key;
         return Edition.Accepts(info) ? new LicenseState(info, "") : new LicenseState(null, Edition.NotForThisEdition);
     }
 
@@ -118,7 +117,7 @@ public sealed class LicenseClient
         try
         {
             var content = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json");
-            resp = await _http.PostAsync(ServerUrl + path, content, ct);
+            resp = await Http.PostAsync(ServerUrl + path, content, ct);
         }
         catch (HttpRequestException ex)
         {

@@ -5,7 +5,7 @@ using System.Xml.Linq;
 
 namespace StandIn;
 
-/// <summary>GSIS RgWsPublic2, with the service's error records (PROTOCOLS.md §B.4 stand-in rules).</summary>
+/// <summary>GSIS RgWsPublic2, with the service's error records (wrong codes, ΑΦΜ not found, bad ΑΦΜ).</summary>
 internal static class Gsis
 {
     private static readonly XNamespace Env = "http://www.w3.org/2003/05/soap-envelope";

@@ -5,7 +5,8 @@ using System.Xml.Linq;
 
 namespace StandIn;
 
-/// <summary>myDATA RequestDocs and RequestTransmittedDocs, as PROTOCOLS.md §A.8 describes.</summary>
+/// <summary>myDATA RequestDocs and RequestTransmittedDocs: the two headers pick the company, the answer is
+/// a RequestedDoc XML page with a continuation token, and errors come as the service gives them.</summary>
 internal static class MyData
 {
     private static readonly XNamespace Inv = "http://www.aade.gr/myDATA/invoice/v1.0";

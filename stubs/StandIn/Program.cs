@@ -13,17 +13,15 @@
 // SMTP part does not start.
 //
 // Services:
-//   license.zalsanix.gr  the vendor's licence server. It refuses every request and activation
-//                        (HTTP 403, {"error": "..."}): no licence can be had from a stand-in.
 //   mydatapi.aade.gr/myDATA/, mydataapidev.aade.gr/
-//                        myDATA RequestDocs / RequestTransmittedDocs (PROTOCOLS.md §A) from
+//                        myDATA RequestDocs / RequestTransmittedDocs from
 //                        data.json "mydata": the two headers must match a company (401 otherwise);
 //                        RequestDocs gives the invoices whose counterpart is the company,
 //                        RequestTransmittedDocs those it issued; dateFrom/dateTo filter the issue
 //                        date; pageSize invoices a page, continued with nextPartitionKey/nextRowKey.
 //                        A date "M-1/05" is day 5 of the previous month (relative to today).
 //   www1.gsis.gr/wsaade/RgWsPublic2/RgWsPublic2
-//                        GSIS RgWsPublic2 rgWsPublic2AfmMethod (SOAP 1.2, PROTOCOLS.md §B) from
+//                        GSIS RgWsPublic2 rgWsPublic2AfmMethod (SOAP 1.2) from
 //                        data.json "gsis": users (user name, password) and registry (ΑΦΜ → name).
 //   einvoice.provider.example
 //                        the providers' PDF links of the invoices in data.json ("url"): /pdf/…
@@ -129,9 +127,6 @@ namespace StandIn
             Console.WriteLine($"{ctx.Request.HttpMethod} {host}{rest}");
             switch (host)
             {
-                case "license.zalsanix.gr":
-                    await License(ctx, rest);
-                    break;
                 case "mydatapi.aade.gr" when rest.StartsWith("/myDATA/"):
                     await MyData.Handle(ctx, rest.Substring("/myDATA".Length), data["mydata"]!.AsObject());
                     break;
@@ -190,14 +185,6 @@ namespace StandIn
             foreach (var o in offsets) sb.Append($"{o:D10} 00000 n \n");
             sb.Append($"trailer\n<< /Size {objects.Length + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
             return Encoding.ASCII.GetBytes(sb.ToString());
-        }
-
-        private static async Task License(HttpListenerContext ctx, string rest)
-        {
-            await Http.Body(ctx);
-            var what = rest.EndsWith("/request") ? "Οι αιτήσεις αδειών δεν γίνονται δεκτές εδώ."
-                : "Το κλειδί δεν αναγνωρίστηκε.";
-            await Http.Json(ctx, 403, new JsonObject { ["error"] = what });
         }
     }
 }

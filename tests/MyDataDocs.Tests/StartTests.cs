@@ -5,29 +5,37 @@ namespace MyDataDocs.Tests;
 
 public class StartTests
 {
+    private const string NoConnection = "Δεν έγινε σύνδεση με τον διακομιστή αδειών";
+
     [Fact]
-    public void StartsBehindTheLicenceWhichTheServerRefuses_ThenMainWindowShowsMyDataPage()
+    public void StoredKeyIsCheckedAtTheLicenceServerItself_ThenMainWindowShowsMyDataPage()
     {
+        // MYDATADOCS_SERVICES points at the stand-in; the licence requests must not follow it.
         Harness.StandIn();
         Harness.Run(async () =>
         {
             var s = Harness.Services();
-            var state = await new LicenseClient(s.Http, s.Paths).LoadAsync(CancellationToken.None);
+            var stored = "{\"key\": \"AAAA-BBBB-CCCC\"}";
+            File.WriteAllText(s.Paths.LicenseFile, stored);
+            var state = await new LicenseClient(s.Paths).LoadAsync(CancellationToken.None);
             Assert.False(state.Ok);
+            Assert.StartsWith(NoConnection, state.Message);
 
             using (var form = new LicenseForm(s.Paths, state, true))
             {
                 form.Show();
                 var message = Harness.Get<Label>(form, "_message");
+                var request = Harness.Get<Button>(form, "_request");
+                Assert.Equal(state.Message, message.Text);
                 Harness.Type(form, "_holder", "Δοκιμαστική ΑΕ");
                 Harness.Type(form, "_email", "info@dokimastiki.example");
-                Harness.Get<Button>(form, "_request").PerformClick();
-                await Harness.Until(() => message.Text.Contains("αρνήθηκε"), 20, () => message.Text);
+                request.PerformClick();
+                await Harness.Until(() => request.Enabled && message.Text.StartsWith(NoConnection), 40, () => message.Text);
                 Harness.Type(form, "_key", "AAAA-BBBB-CCCC");
                 Harness.Get<Button>(form, "_activate").PerformClick();
-                await Harness.Until(() => message.Text.Contains("Το κλειδί δεν αναγνωρίστηκε"), 20, () => message.Text);
+                await Harness.Until(() => request.Enabled && message.Text.StartsWith(NoConnection), 40, () => message.Text);
                 Assert.False(form.Result.Ok);
-                Assert.False(File.Exists(s.Paths.LicenseFile));
+                Assert.Equal(stored, File.ReadAllText(s.Paths.LicenseFile));
             }
 
             using var main = new MainForm(s);
