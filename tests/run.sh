@@ -10,7 +10,7 @@ runner="$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 results=$(mktemp)
 rm -rf "${TMPDIR:-/tmp}/mdd-tests"   # the data folders of the previous run
 export MONO_IOMAP=all
-run=(mono "$runner" tests/MyDataDocs.Tests/bin/Debug/net48/MyDataDocs.Tests.dll -noshadow -xml "$results" "$@")
+run=(mono "$runner" tests/MyDataDocs.Tests/bin/Debug/net48/MyDataDocs.Tests.dll -noshadow -noappdomain -xml "$results" "$@")
 if [ -z "${DISPLAY:-}" ]; then xvfb-run -a -s "-screen 0 1600x1000x24" "${run[@]}"; else "${run[@]}"; fi
 code=$?
 python3 - "$results" <<'PY' || code=1

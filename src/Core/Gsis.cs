@@ -10,8 +10,7 @@ namespace MyDataDocs.Core;
 /// <summary>A refusal of the GSIS registry service (wrong codes, not authorised, limits), for the user.</summary>
 public sealed class GsisException : Exception
 {
-    public GsisException(string message, string code = "") : base(message) => Code = code;
-    public string Code { get; }
+    public GsisException(string message) : base(message) { }
 }
 
 /// <summary>GSIS «Αναζήτηση Βασικών Στοιχείων Μητρώου» (RgWsPublic2, SOAP 1.2) with the special access codes.</summary>
@@ -56,7 +55,7 @@ public sealed class GsisClient
         {
             if (NotFound.Contains(code)) return null;
             throw new GsisException(code.Contains("TOKEN_USERNAME") ? "Λάθος όνομα χρήστη ή κωδικός ΓΓΠΣ (" + (value("error_descr") ?? code) + ")"
-                : value("error_descr") ?? code, code);
+                : value("error_descr") ?? code);
         }
         return value("onomasia");
     }
@@ -92,12 +91,8 @@ public sealed class AfmNameResolver
         LastWarning = null;
         var pending = docs.Where(d => string.IsNullOrWhiteSpace(d.CounterpartName) && IsValidGreekAfm(d.CounterpartAfm)).ToList();
         var afms = pending.Select(d => d.CounterpartAfm).Distinct().ToList();
-        if (afms.Count == 0) return;
-        if (!_gsis.HasCodes)
-        {
-            LastWarning = "Χωρίς επωνυμίες αντισυμβαλλομένων: δεν έχουν οριστεί κωδικοί ΓΓΠΣ στις Ρυθμίσεις.";
-            return;
-        }
+        // Without GSIS codes the program works on without names; the status line says so.
+        if (afms.Count == 0 || !_gsis.HasCodes) return;
         var done = 0;
         foreach (var afm in afms)
         {

@@ -73,10 +73,11 @@ internal static class MyData
             root.Add(new XElement(Inv + "continuationToken",
                 new XElement(Inv + "nextPartitionKey", "P"), new XElement(Inv + "nextRowKey", (string)page[^1]["mark"])));
         root.Add(new XElement(Inv + "invoicesDoc", page.Select(Invoice)));
-        var cancelled = page.Where(i => i["cancelledByMark"] != null).ToList();
+        // "cancelledByMark" shows in the invoice and in the cancellations; "cancellationMark" in the cancellations only.
+        var cancelled = page.Where(i => (i["cancelledByMark"] ?? i["cancellationMark"]) != null).ToList();
         if (cancelled.Count > 0)
             root.Add(new XElement(Inv + "cancelledInvoicesDoc", cancelled.Select(i => new XElement(Inv + "cancelledInvoice",
-                new XElement(Inv + "invoiceMark", (string)i["mark"]), new XElement(Inv + "cancellationMark", (string)i["cancelledByMark"]),
+                new XElement(Inv + "invoiceMark", (string)i["mark"]), new XElement(Inv + "cancellationMark", (string)(i["cancelledByMark"] ?? i["cancellationMark"])),
                 new XElement(Inv + "cancellationDate", Date(i).ToString("yyyy-MM-dd", C))))));
         await Http.Send(ctx, 200, "application/xml; charset=utf-8", new XDocument(new XDeclaration("1.0", "utf-8", null), root).ToString());
     }

@@ -19,7 +19,9 @@
 //                        RequestDocs gives the invoices whose counterpart is the company,
 //                        RequestTransmittedDocs those it issued; dateFrom/dateTo filter the issue
 //                        date; pageSize invoices a page, continued with nextPartitionKey/nextRowKey.
-//                        A date "M-1/05" is day 5 of the previous month (relative to today).
+//                        A date "M-1/05" is day 5 of the previous month (relative to today). An
+//                        invoice's "cancelledByMark" shows in it and in cancelledInvoicesDoc, a
+//                        "cancellationMark" in cancelledInvoicesDoc only.
 //   www1.gsis.gr/wsaade/RgWsPublic2/RgWsPublic2
 //                        GSIS RgWsPublic2 rgWsPublic2AfmMethod (SOAP 1.2) from
 //                        data.json "gsis": users (user name, password) and registry (ΑΦΜ → name).

@@ -15,7 +15,7 @@ public class GsisTests
             s.Settings.GsisPassword = "gsis-pass-1";
             using var main = new MainForm(s);
             main.Show();
-            await MyDataTests.FetchAsync(main, warning: false);
+            await MyDataTests.FetchAsync(main);
             var income = MyDataTests.Rows(main, "_incomeGrid");
             Assert.Equal("ΠΡΟΜΗΘΕΥΤΙΚΗ ΔΟΚΙΜΑΣΤΙΚΗ ΑΕ", income.Single(d => d.Number == "101").CounterpartName);
             Assert.Equal("ΔΕΥΤΕΡΗ ΕΤΑΙΡΕΙΑ ΟΕ", income.Single(d => d.Number == "102").CounterpartName);

@@ -18,7 +18,7 @@ internal static class Harness
     {
         get
         {
-            var d = new DirectoryInfo(AppContext.BaseDirectory);
+            var d = new DirectoryInfo(Path.GetDirectoryName(typeof(Harness).Assembly.Location));
             while (d != null && !Directory.Exists(Path.Combine(d.FullName, "stubs"))) d = d.Parent;
             return d?.FullName ?? throw new InvalidOperationException("repository root not found");
         }

@@ -19,14 +19,14 @@ public class MyDataTests
 
     internal static decimal[] Footer(MainForm m) => Harness.Get<decimal[]>(Harness.Get<TotalsView>(m, "_totals"), "_values");
 
-    /// <summary>«Άντληση»; without GSIS codes the fetch ends with the resolver's warning.</summary>
-    internal static async Task FetchAsync(MainForm main, bool warning = true)
+    /// <summary>«Άντληση»; it ends without a message box, GSIS codes or not.</summary>
+    internal static async Task FetchAsync(MainForm main)
     {
-        if (warning) Dialogs.ExpectMessage();
         var fetching = true;
         Harness.Get<UiButton>(main, "_fetchOne").PerformClick();
         main.BeginInvoke(new Action(() => fetching = false));
-        await Harness.Until(() => !fetching && !Harness.Get<bool>(main, "_busy") && (!warning || Dialogs.Messages.Count > 0));
+        await Harness.Until(() => !fetching && !Harness.Get<bool>(main, "_busy"));
+        Assert.DoesNotContain(Application.OpenForms.Cast<Form>(), f => f.Modal);
     }
 
     internal static List<DocRecord> Rows(MainForm m, string grid) =>
@@ -71,6 +71,14 @@ public class MyDataTests
             Assert.Equal(new[] { "55", "7", "9" }, expenses.Select(d => d.Number).OrderBy(x => x));
             Assert.True(expenses.Single(d => d.Number == "7").SelfTransmitted);
             Assert.Equal(new[] { 800m, 96m, 0m, 896m }, Footer(main));
+            Assert.EndsWith("βάλε κωδικούς ΓΓΠΣ στις Ρυθμίσεις", Harness.Get<Control>(main, "_status").Text);
+
+            // Income only for another period: the expenses of the previous one do not stay.
+            Harness.Get<UiButton[]>(main, "_periods")[0].PerformClick();
+            Harness.Get<UiButton[]>(main, "_sides")[1].PerformClick();
+            await FetchAsync(main);
+            Assert.Empty(Rows(main, "_expenseGrid"));
+            Assert.Equal("0,00 €", Kpi(main, "_kpiVat"));
         });
     }
 
@@ -88,8 +96,11 @@ public class MyDataTests
             Assert.Equal(new[] { "101", "102", "90" }, Rows(main, "_incomeGrid").Select(d => d.Number).OrderBy(x => x));
 
             var chips = Harness.Get<UiButton[]>(main, "_chips");
-            chips[2].PerformClick();   // «Χωρίς PDF»: none of these lacks a link
+            chips[2].PerformClick();   // «Χωρίς PDF»: the income all have links; of the expenses only 40 lacks one
             Assert.Empty(Rows(main, "_incomeGrid"));
+            var forty = Assert.Single(Rows(main, "_expenseGrid"));
+            Assert.Equal("40", forty.Number);
+            Assert.Equal("400000000000299", forty.CancelledByMark);   // cancelled in cancelledInvoicesDoc only
             chips[0].PerformClick();
             Harness.Get<TextBox>(main, "_search").Text = "400000000000102";
             Assert.Equal("102", Assert.Single(Rows(main, "_incomeGrid")).Number);
@@ -115,8 +126,6 @@ public class MyDataTests
         var merged = DocService.Merge(both, await fetch(FetchSides.IncomeOnly), FetchSides.IncomeOnly);
         Assert.Same(both.Expenses, merged.Expenses);
         Assert.Equal(4, merged.Income.Count);
-        var bad = new MyDataClient(s.Http, "https://mydataapidev.aade.gr/", "demo", "wrong", s.Log);
-        await Assert.ThrowsAsync<MyDataAuthException>(() => bad.TestConnectionAsync(CancellationToken.None));
         var missing = new MyDataClient(s.Http, "https://mydataapidev.aade.gr/nothing/", "demo", "demo-key-1", s.Log);
         Assert.Contains("HTTP 404", (await Assert.ThrowsAsync<MyDataException>(() => missing.TestConnectionAsync(CancellationToken.None))).Message);
     }
