@@ -54,6 +54,7 @@ internal sealed class DebtsView : UserControl, ISectionView
         _s = s;
         _store = new JsonDataStore<DebtsData>(s.Paths.DebtsFile);
         Data = _store.Load();
+        Dock = DockStyle.Fill;
 
         _fetch = UiButton.Primary("↻  Άντληση οφειλών", width: 156);
         _excel = UiButton.Secondary("Excel");
@@ -870,9 +871,10 @@ internal sealed class DebtsView : UserControl, ISectionView
         }
     }
 
-    // UTF-8, αλλιώς Greek-1253 για αρχεία που δεν είναι έγκυρο UTF-8.
+    // UTF-8, αλλιώς Greek-1253 για αρχεία που δεν είναι έγκυρο UTF-8· από .mhtml το μέρος HTML του.
     private static string ReadHtml(string path)
     {
+        if (path.EndsWith(".mhtml", StringComparison.OrdinalIgnoreCase)) return MimeKit.MimeMessage.Load(path).HtmlBody ?? "";
         byte[] bytes = File.ReadAllBytes(path);
         try
         {

@@ -220,7 +220,7 @@ internal sealed class ImportWizard : Form
         if (Checking)
             return;
 
-        var todo = _rows.Where(r => r.MyDataCheck == MyDataCheck.Pending && r.Errors.Count == 0 && r.Action != ImportAction.Skip).ToList();
+        var todo = _rows.Where(r => r.MyDataCheck == MyDataCheck.Pending && r.Errors.Count == 0 && r.Action != ImportAction.Skip && r.HasMyData).ToList();
         if (todo.Count == 0)
         {
             UpdateUi();
@@ -363,7 +363,7 @@ internal sealed class ImportWizard : Form
 
     private void DoImport()
     {
-        foreach (var row in _rows.Where(r => r.MyDataCheck == MyDataCheck.Pending))
+        foreach (var row in _rows.Where(r => r.MyDataCheck == MyDataCheck.Pending && r.HasMyData))
             row.MyDataCheck = MyDataCheck.Unchecked;
         for (var i = 0; i < _rows.Count; i++)
             FillRow(i);

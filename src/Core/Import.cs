@@ -136,17 +136,18 @@ public static class ClientImport
         {
             r.Errors.Clear();
             r.Warnings.Clear();
+            r.Action = existing.Any(c => c.Afm.Trim() == r.Afm) ? updateExisting ? ImportAction.Update : ImportAction.Skip : ImportAction.New;
             if (!AfmNameResolver.IsValidGreekAfm(r.Afm)) r.Errors.Add("Λάθος ΑΦΜ");
             if (r.Name.Length == 0) r.Errors.Add("Λείπει η επωνυμία");
             if (r.UserId.Length > 0 != r.SubscriptionKey.Length > 0) r.Errors.Add("Μισοί κωδικοί myDATA");
             if (r.TaxisUsername.Length > 0 != r.TaxisPassword.Length > 0) r.Errors.Add("Μισοί κωδικοί TAXISnet");
-            if (!r.HasMyData && !r.HasTaxis && r.UserId.Length + r.TaxisUsername.Length == 0) r.Errors.Add("Χωρίς κωδικούς myDATA ή TAXISnet");
+            // An existing client keeps its codes, so only a new one needs some.
+            if (r.Action == ImportAction.New && r.UserId.Length + r.TaxisUsername.Length == 0) r.Errors.Add("Χωρίς κωδικούς myDATA ή TAXISnet");
             if (r.AmeAmka.Length > 0 && !r.AmeAmka.All(char.IsDigit)) r.Errors.Add("Λάθος ΑΜΚΑ/ΑΜΕ");
             var bad = r.Email.Split(new[] { ',', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries).Where(x => Mailer.ParseAddresses(x).Count == 0).ToList();
             if (bad.Count > 0) r.Warnings.Add("αγνοούνται τα email: " + string.Join(", ", bad));
             if (r.Afm.Length > 0 && seen.TryGetValue(r.Afm, out var first)) r.Errors.Add($"Ο ΑΦΜ υπάρχει ήδη στη γραμμή {first}");
             else if (r.Afm.Length > 0) seen[r.Afm] = r.RowNumber;
-            r.Action = existing.Any(c => c.Afm.Trim() == r.Afm) ? updateExisting ? ImportAction.Update : ImportAction.Skip : ImportAction.New;
         }
     }
 

@@ -86,7 +86,8 @@ public sealed class AadeRequestsClient
     /// <summary>
     /// With no previous list the fresh one is the baseline, unflagged. Otherwise a case number not
     /// seen before is "new"; a changed status or answer is "changed" (answered when it now has an
-    /// answer that it did not have); an unchanged item keeps its stored flag and dates.
+    /// answer that it did not have), and only a changed status records the previous one; an
+    /// unchanged item keeps its stored flag and dates.
     /// </summary>
     public static (List<AadeRequest> Merged, int New, int Changed, int Answered) Merge(List<AadeRequest> previous, List<AadeRequest> fresh, DateTime now)
     {
@@ -104,20 +105,15 @@ public sealed class AadeRequestsClient
                 continue;
             }
             r.FirstSeen = p.FirstSeen;
-            if (r.Status != p.Status || r.AnswerText != p.AnswerText)
+            var statusChanged = r.Status != p.Status;
+            (r.PrevStatus, r.StatusChangedAt) = statusChanged ? (p.Status, now) : (p.PrevStatus, p.StatusChangedAt);
+            if (statusChanged || r.AnswerText != p.AnswerText)
             {
                 r.Flag = "changed";
-                r.PrevStatus = p.Status;
-                r.StatusChangedAt = now;
                 changed++;
                 if (r.IsAnswered && r.AnswerText != p.AnswerText) answered++;
             }
-            else
-            {
-                r.Flag = p.Flag;
-                r.PrevStatus = p.PrevStatus;
-                r.StatusChangedAt = p.StatusChangedAt;
-            }
+            else r.Flag = p.Flag;
         }
         return (fresh, added, changed, answered);
     }

@@ -22,8 +22,9 @@ public class DebtsTests
 
     private static string Kpi(DebtsView v, string card) => Harness.Get<string>(Harness.Get<KpiCard>(v, card), "_value");
 
-    private static string State(DebtItem d) => typeof(DebtsView).GetMethod("State", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!
-        .Invoke(null, new object[] { d }).ToString();
+    /// <summary>The text of the row's state pill.</summary>
+    private static string State(DebtItem d) => (((string, System.Drawing.Color, System.Drawing.Color))typeof(DebtsView)
+        .GetMethod("State", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.Invoke(null, new object[] { d })).Item1;
 
     [Fact]
     public void FetchShowsAadeAndKeaoDebtsWithKpisAndPdfsAndMarksADebtAddedLaterAsNew_ThenExcelAndASavedPage()
@@ -34,6 +35,7 @@ public class DebtsTests
             var s = Harness.Services();
             var clients = Companies();
             var (v, host) = RequestsTests.Open(s, clients, x => new DebtsView(x));
+            Assert.Equal(host.ClientSize, v.Size);   // added as MainForm adds it, it fills its place
             await Fetch(v);
             var demo = v.Data.Clients[clients[0].Id];
             Assert.Equal((3, 1, 0), (demo.Last.All.Count(), demo.Keao.Items.Count, v.NewCount()));
@@ -45,8 +47,7 @@ public class DebtsTests
             Assert.Equal(2, pdfs.Length);
             Assert.All(pdfs, p => Assert.True(PdfDownloader.FileIsPdf(p)));
             Assert.Single(pdfs, p => Path.GetFileName(p).Contains("ΚΕΑΟ"));
-            Assert.Equal("(Ληξιπρόθεσμη, Color [A=255, R=253, G=232, B=232], Color [A=255, R=180, G=35, B=35])",
-                State(demo.Last.Unregulated[0]));
+            Assert.Equal("Ληξιπρόθεσμη", State(demo.Last.Unregulated[0]));
 
             await RequestsTests.WithData(d => d["taxisnet"]!["users"]![0]!["debts"]!["free"]!.AsArray().Add(new JsonObject
                 { ["title"] = "Πρόστιμο ΚΒΣ", ["amount"] = 250.00, ["due"] = "D+60", ["code"] = "RF10 2020 3030 4040 5050 6060 7" }), () => Fetch(v));
@@ -66,10 +67,12 @@ public class DebtsTests
                 Assert.Equal(250m, ws.Cell(2, 5).GetValue<decimal>());
             }
 
-            // A saved AADE page of the second company replaces its AADE debts.
-            var page = Path.Combine(Harness.Temp(), "free.html");
-            File.WriteAllText(page, "<html><span class=\"afm\">090165560</span><table class=\"debts\"><tr><th>Είδος οφειλής</th><th>Ποσό</th>" +
-                "<th>Ημ/νία λήξης</th><th>Ταυτότητα οφειλής</th></tr><tr><td>Φόρος εισοδήματος</td><td>1.000,00</td><td>31/07/2026</td><td>RF00 1</td></tr></table></html>");
+            // A saved AADE page (.mhtml, as a browser saves it) of the second company replaces its AADE debts.
+            var page = Path.Combine(Harness.Temp(), "free.mhtml");
+            var html = new MimeKit.TextPart("html") { ContentTransferEncoding = MimeKit.ContentEncoding.QuotedPrintable,
+                Text = "<html><span class=\"afm\">090165560</span><table class=\"debts\"><tr><th>Είδος οφειλής</th><th>Ποσό</th>" +
+                "<th>Ημ/νία λήξης</th><th>Ταυτότητα οφειλής</th></tr><tr><td>Φόρος εισοδήματος</td><td>1.000,00</td><td>31/07/2026</td><td>RF00 1</td></tr></table></html>" };
+            new MimeKit.MimeMessage { Subject = "Οφειλές", Body = new MimeKit.MultipartRelated { html } }.WriteTo(page);
             v.SetScope(clients, clients[1]);
             Dialogs.Expect(f => Harness.ChooseFile(f, page));
             Harness.Call(v, "LoadSaved");
@@ -108,12 +111,11 @@ public class DebtsTests
         Assert.Equal(new DateTime(2026, 3, 5), Keao.ParseDate("2026-03-05"));
         Assert.Null(Keao.ParseDate("σύντομα"));
 
-        string label(DebtItem d) => State(d).Split(',')[0].TrimStart('(');
         var nextWorkday = DateTime.Today.AddDays(DateTime.Today.DayOfWeek switch { DayOfWeek.Friday => 3, DayOfWeek.Saturday => 2, _ => 1 });
-        Assert.Equal("Λήγει σε 1 ημ.", label(item("x", nextWorkday.ToString("dd/MM/yyyy"))));
-        Assert.Equal("Λήγει σήμερα", label(item("x", DateTime.Today.ToString("dd/MM/yyyy"))));
-        Assert.Equal("Σε ρύθμιση", label(new DebtItem { Regulated = true, Due = DateTime.Today.AddDays(30).ToString("dd/MM/yyyy"), Amount = 5 }));
-        Assert.Equal("Ληξιπρόθεσμη", label(item("x", DateTime.Today.AddDays(-1).ToString("dd/MM/yyyy"))));
-        Assert.Equal("Νέα", label(new DebtItem { IsNew = true }));
+        Assert.Equal("Λήγει σε 1 ημ.", State(item("x", nextWorkday.ToString("dd/MM/yyyy"))));
+        Assert.Equal("Λήγει σήμερα", State(item("x", DateTime.Today.ToString("dd/MM/yyyy"))));
+        Assert.Equal("Σε ρύθμιση", State(new DebtItem { Regulated = true, Due = DateTime.Today.AddDays(30).ToString("dd/MM/yyyy"), Amount = 5 }));
+        Assert.Equal("Ληξιπρόθεσμη", State(item("x", DateTime.Today.AddDays(-1).ToString("dd/MM/yyyy"))));
+        Assert.Equal("Νέα", State(new DebtItem { IsNew = true }));
     }
 }

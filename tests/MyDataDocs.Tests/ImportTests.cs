@@ -16,7 +16,7 @@ public class ImportTests
     });
 
     [Fact]
-    public void TheTemplateFilledWithFourRowsIsCheckedAgainstMyDataAndImportedIntoTheSavedList()
+    public void TheTemplateFilledWithFiveRowsIsCheckedAgainstMyDataAndImportedIntoTheSavedList()
     {
         Harness.Run(async () =>
         {
@@ -40,33 +40,37 @@ public class ImportTests
                     string.Join("|", ws.Row(1).CellsUsed().Select(c => c.GetString())));
                 void row(int n, params string[] v) { for (var i = 0; i < v.Length; i++) ws.Cell(n, i + 1).Value = v[i]; }
                 row(2, "090165560", "Δεύτερη ΟΕ", "second", "second-key-2", "", "", "info@deuteri.example");
-                row(3, "094014201", "Νέα Επωνυμία ΑΕ", "demo", "demo-key-1");
+                row(3, "094014201", "Νέα Επωνυμία ΑΕ");   // an update of the name only
                 row(4, "123456789", "Λάθος ΑΦΜ ΕΠΕ", "x", "y");
                 row(5, "094014213", "Λάθος Κλειδί ΙΚΕ", "demo", "wrong");
+                row(6, "094014237", "Μόνο Taxis ΙΚΕ", "", "", "tritaxis", "taxis-pass-3");
                 wb.Save();
             }
 
             Dialogs.Expect(f => Harness.ChooseFile(f, path));
             Harness.Get<UiButton>(wizard, "_open").PerformClick();
             var rows = () => Harness.Get<List<ImportRow>>(wizard, "_rows");
-            await Harness.Until(() => rows().Count == 4 && Harness.Get<CancellationTokenSource>(wizard, "_checkCts") == null, 60);
+            await Harness.Until(() => rows().Count == 5 && Harness.Get<CancellationTokenSource>(wizard, "_checkCts") == null, 60);
             var r = rows();
             Assert.Equal((ImportAction.New, MyDataCheck.Ok, true), (r[0].Action, r[0].MyDataCheck, r[0].WillImport));
             Assert.Equal((ImportAction.Skip, false), (r[1].Action, r[1].WillImport));
             Assert.Equal((ImportStatus.Error, "Λάθος ΑΦΜ"), (r[2].Status, r[2].StatusText));
             Assert.Equal((MyDataCheck.NotOk, ImportStatus.Error), (r[3].MyDataCheck, r[3].Status));
+            Assert.Equal((ImportStatus.Ok, "χωρίς myDATA"), (r[4].Status, r[4].StatusText));
 
             Harness.Get<CheckBox>(wizard, "_update").Checked = true;
-            await Harness.Until(() => r[1].MyDataCheck == MyDataCheck.Ok, 60);
+            await Harness.Until(() => Harness.Get<CancellationTokenSource>(wizard, "_checkCts") == null, 60);
             Assert.Equal((ImportAction.Update, true), (r[1].Action, r[1].WillImport));
 
             Dialogs.ExpectMessage(DialogResult.Yes);
             Dialogs.ExpectMessage();
             Harness.Get<UiButton>(wizard, "_import").PerformClick();
-            Assert.Contains("Έγινε: 1 νέοι, 1 ενημερώσεις.", Dialogs.Messages.Last());
+            Assert.DoesNotContain("δεν ελέγχθηκαν", Dialogs.Messages[Dialogs.Messages.Count - 2]);
+            Assert.Contains("Έγινε: 2 νέοι, 1 ενημερώσεις.", Dialogs.Messages.Last());
             var saved = s.Clients.Load();
-            Assert.Equal(2, saved.Count);
-            Assert.Equal((existing.Id, "Νέα Επωνυμία ΑΕ"), (saved[0].Id, saved[0].Name));
+            Assert.Equal(3, saved.Count);
+            Assert.Equal((existing.Id, "Νέα Επωνυμία ΑΕ", "demo-key-1"), (saved[0].Id, saved[0].Name, saved[0].SubscriptionKey));
+            Assert.Equal(("Μόνο Taxis ΙΚΕ", "taxis-pass-3", false), (saved[2].Name, saved[2].TaxisPassword, saved[2].HasMyData));
             Assert.Equal(("Δεύτερη ΟΕ", "second-key-2", "info@deuteri.example"), (saved[1].Name, saved[1].SubscriptionKey, saved[1].Emails));
             Assert.False(File.Exists(path) && Harness.Get<CheckBox>(wizard, "_deleteFile").Checked);
         });

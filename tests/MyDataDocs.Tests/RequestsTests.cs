@@ -27,7 +27,6 @@ public class RequestsTests
     internal static (T View, Form Host) Open<T>(AppServices s, List<ClientInfo> clients, Func<AppServices, T> make) where T : Control, ISectionView
     {
         var view = make(s);
-        view.Dock = DockStyle.Fill;
         var host = new Form { Size = new System.Drawing.Size(1300, 800) };
         host.Controls.Add(view);
         host.Show();
@@ -106,14 +105,15 @@ public class RequestsTests
         var t0 = new DateTime(2026, 1, 1);
         var t1 = t0.AddDays(1);
         AadeRequest r(string no, string status, string answer = "") => new() { CaseNumber = no, Status = status, AnswerText = answer };
-        var (baseline, n0, c0, a0) = AadeRequestsClient.Merge(null, new() { r("1", "Α"), r("2", "Α", "ναι") }, t0);
+        var (baseline, n0, c0, a0) = AadeRequestsClient.Merge(null, new() { r("1", "Α"), r("2", "Α", "ναι"), r("4", "Α") }, t0);
         Assert.Equal((0, 0, 0), (n0, c0, a0));
         Assert.All(baseline, x => Assert.Equal(("", t0), (x.Flag, x.FirstSeen)));
         baseline[0].Flag = "changed";   // still unseen from an earlier check
-        var (merged, n, c, a) = AadeRequestsClient.Merge(baseline, new() { r("1", "Α"), r("2", "Β", "ναι"), r("3", "Α") }, t1);
-        Assert.Equal((1, 1, 0), (n, c, a));   // «2» changed status but its answer is old
+        var (merged, n, c, a) = AadeRequestsClient.Merge(baseline, new() { r("1", "Α"), r("2", "Β", "ναι"), r("3", "Α"), r("4", "Α", "απάντηση") }, t1);
+        Assert.Equal((1, 2, 1), (n, c, a));   // «2» changed status but its answer is old; «4» got an answer only
         Assert.Equal(("changed", (DateTime?)null, t0), (merged[0].Flag, merged[0].StatusChangedAt, merged[0].FirstSeen));
         Assert.Equal(("changed", "Α", (DateTime?)t1), (merged[1].Flag, merged[1].PrevStatus, merged[1].StatusChangedAt));
         Assert.Equal(("new", t1), (merged[2].Flag, merged[2].FirstSeen));
+        Assert.Equal(("changed", "", (DateTime?)null), (merged[3].Flag, merged[3].PrevStatus, merged[3].StatusChangedAt));
     }
 }
