@@ -125,7 +125,7 @@ internal sealed class TotalsView : DrawnControl
     public void Set(decimal net, decimal vat, decimal withholdings, decimal gross)
     {
         _values[0] = net; _values[1] = vat; _values[2] = withholdings; _values[3] = gross;
-        Text = string.Join(" · ", Labels.Select((l, i) => $"{l} {_values[i].ToString("N2", El)}"));
+        Invalidate();
     }
 
     protected override void OnPaint(PaintEventArgs e)

@@ -1,7 +1,6 @@
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-using System.Text.Json.Serialization;
 using MyDataDocs.App;
 
 namespace MyDataDocs.Core;
@@ -148,7 +147,6 @@ internal static class Json
     {
         WriteIndented = true,
         Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping,
-        DefaultIgnoreCondition = JsonIgnoreCondition.Never,
     };
 
     /// <summary>Writes through a temporary file so a crash never leaves half a file.</summary>

@@ -3,7 +3,10 @@
 // as /HOST/PATH, and the first path segment picks the service. Every answer is worked out from
 // data.json (or the file given with --data), read again on each request so that edits show at once.
 //
-//   dotnet StandIn.dll [--port 8790] [--data data.json] [--mail folder] [--smtp-tls P] [--smtp-starttls P]
+//   dotnet StandIn.dll [--port 8790] [--data data.json] [--mail folder] [--smtp-tls P] [--smtp-starttls P] [--stdin watch]
+//
+// With "--stdin watch" it ends when its standard input closes, so a process that starts it with a
+// pipe (the tests) takes it along when that process ends, however it ends.
 //
 // SMTP (SmtpServer package): implicit TLS on PORT+1 and STARTTLS on PORT+2 (or the ports given; the
 // program connects to this machine on the port of its e-mail settings), both requiring a login
@@ -65,6 +68,7 @@ for (var i = 0; i + 1 < args.Length; i += 2)
     else if (args[i] == "--mail") mail = Path.GetFullPath(args[i + 1]);
     else if (args[i] == "--smtp-tls") smtpTls = int.Parse(args[i + 1]);
     else if (args[i] == "--smtp-starttls") smtpStartTls = int.Parse(args[i + 1]);
+    else if (args[i] == "--stdin" && args[i + 1] == "watch") _ = Task.Run(() => { Console.In.ReadToEnd(); Environment.Exit(0); });
 }
 
 var listener = new HttpListener();

@@ -55,7 +55,6 @@ namespace Microsoft.Web.WebView2.Core
         public event EventHandler<object> StateChanged;
         public CoreWebView2DownloadState State { get; set; }
         public string InterruptReason { get; set; } = "";
-        internal void Raise() => StateChanged?.Invoke(this, null);
     }
 
     public sealed class CoreWebView2DownloadStartingEventArgs : EventArgs

@@ -25,15 +25,21 @@ public class ClientTests
             main.Show();
             Dialogs.Expect(f =>
             {
-                Fill(f, "", "094014201", "demo", "key-1");           // no name
-                Fill(f, "Δοκιμαστική ΑΕ", "094014201", "demo", "");  // half myDATA pair
+                Fill(f, "", "094014201", "demo", "key-1");                       // no name
+                Fill(f, "Δοκιμαστική ΑΕ", "094014202", "demo", "secret-key-1");  // a wrong check digit: not kept
                 Fill(f, "Δοκιμαστική ΑΕ", "094014201", "demo", "secret-key-1");
             });
             Dialogs.ExpectMessage();
-            Dialogs.ExpectMessage();
+            Dialogs.ExpectMessage(DialogResult.No);
             Harness.Get<UiButton>(main, "_add").PerformClick();
-            Assert.Equal(2, Dialogs.Messages.Count);
-            Assert.All(Dialogs.Messages, m => Assert.Contains("Συμπλήρωσε επωνυμία", m));
+            // Business keeps one company: the add button hides, and adding says so.
+            Assert.False(Harness.Get<UiButton>(main, "_add").Visible);
+            Dialogs.ExpectMessage();
+            Harness.Call(main, "AddClient");
+            Assert.Equal(3, Dialogs.Messages.Count);
+            Assert.Contains("Συμπλήρωσε επωνυμία", Dialogs.Messages[0]);
+            Assert.Contains("Ο ΑΦΜ δεν φαίνεται σωστός", Dialogs.Messages[1]);
+            Assert.Contains("είναι για μία εταιρεία", Dialogs.Messages[2]);
         });
         Assert.DoesNotContain("secret-key-1", File.ReadAllText(Path.Combine(root, "clients.json")));
 

@@ -13,6 +13,8 @@ internal static class Harness
 {
     private static readonly object StartLock = new();
     private static string _services;
+    /// <summary>Kept for the run: its standard input is the pipe whose end ends the stand-in.</summary>
+    private static Process _standIn;
 
     public static string RepoRoot
     {
@@ -35,10 +37,10 @@ internal static class Harness
             DataFile = Path.Combine(Temp(), "data.json");
             File.Copy(Path.Combine(RepoRoot, "stubs", "StandIn", "data.json"), DataFile);
             var port = new Random().Next(20000, 40000);
-            var p = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --port {port} --data \"{DataFile}\"")
-                { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
-            AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { p.Kill(); } catch { } };
-            var ready = p.StandardOutput.ReadLine();
+            // The stand-in ends when its standard input closes: this pipe stays open while the run lives.
+            var p = _standIn = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --port {port} --data \"{DataFile}\" --stdin watch")
+                { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true });
+            var ready = _standIn.StandardOutput.ReadLine();
             if (ready == null || !ready.Contains("listening")) throw new InvalidOperationException("stand-in did not start: " + p.StandardError.ReadToEnd());
             p.StandardOutput.ReadToEndAsync();
             p.StandardError.ReadToEndAsync();
@@ -99,19 +101,25 @@ internal static class Harness
     {
         var ui = UiThread();
         var done = new TaskCompletionSource<bool>();
+        static void CloseAll()
+        {
+            foreach (var f in Application.OpenForms.Cast<Form>().ToList()) f.Dispose();
+            Dialogs.Reset();
+        }
         ui.BeginInvoke(new Action(async () =>
         {
             try { await body(); done.TrySetResult(true); }
             catch (Exception ex) { done.TrySetException(ex); }
-            finally
-            {
-                foreach (var f in Application.OpenForms.Cast<Form>().ToList()) f.Dispose();
-                Dialogs.Reset();
-            }
+            finally { CloseAll(); }
         }));
         if (!done.Task.Wait(TimeSpan.FromSeconds(120)))
-            throw new TimeoutException("test body did not finish; open: " + string.Join(", ",
-                Application.OpenForms.Cast<Form>().Select(f => $"{f.GetType().Name} «{f.Text}»")) + "; messages: " + string.Join(" | ", Dialogs.Messages));
+        {
+            var open = string.Join(", ", Application.OpenForms.Cast<Form>().Select(f => $"{f.GetType().Name} «{f.Text}»"));
+            var said = string.Join(" | ", Dialogs.Messages);
+            // The dialogs of a test that hangs are closed, so neither the next tests nor the run's end wait on them.
+            ui.BeginInvoke(new Action(CloseAll));
+            throw new TimeoutException("test body did not finish; open: " + open + "; messages: " + said);
+        }
         done.Task.GetAwaiter().GetResult();
     }
 

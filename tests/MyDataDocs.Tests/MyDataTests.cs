@@ -113,6 +113,30 @@ public class MyDataTests
     }
 
     [Fact]
+    public void SettingsSaveTheExportFolderAndTheMyDataEnvironment_TheBadgeAndTitleFollow()
+    {
+        Harness.Run(() =>
+        {
+            var root = Harness.Temp();
+            using var main = new MainForm(Harness.Services(root));
+            main.Show();
+            Assert.Equal("MyDataDocs Business", main.Text);
+            var folder = Path.Combine(Harness.Temp(), "Εξαγωγή");
+            Dialogs.Expect(f =>
+            {
+                Harness.Type(f, "_folder", folder);
+                Harness.Get<RadioButton>(f, "_dev").Checked = true;
+                f.AcceptButton.PerformClick();
+            });
+            Harness.Call(main, "EditSettings");
+            Assert.Equal("MyDataDocs Business — ΔΟΚΙΜΑΣΤΙΚΟ myDATA", main.Text);
+            Assert.Equal("Δοκιμαστικό", Harness.Get<DotPill>(main, "_envPill").Text);
+            var saved = Harness.Services(root).Settings;   // as the next start reads them
+            Assert.Equal((folder, true), (saved.ExportFolder, saved.UseDevEndpoint));
+        });
+    }
+
+    [Fact]
     public async Task EachSideComesFromItsCallAndMergeKeepsTheSideNotFetched()
     {
         var s = WithCompany();

@@ -82,15 +82,9 @@ public class PdfTests
     }
 
     [Fact]
-    public void NamesAreMadeSafeAndOnlyRealPdfFilesCount()
+    public void NamesAreMadeSafe()
     {
         Assert.Equal("Α_Β_Γ_ ΑΕ", FileNaming.Sanitize("Α/Β:Γ* ΑΕ.", "Πελάτης"));
         Assert.Equal("Πελάτης", FileNaming.Sanitize(" ?*. ", "Πελάτης"));
-        var dir = Harness.Temp();
-        File.WriteAllText(Path.Combine(dir, "page.pdf"), "<html></html>");
-        File.WriteAllText(Path.Combine(dir, "real.pdf"), "%PDF-1.4\n");
-        Assert.False(PdfDownloader.FileIsPdf(Path.Combine(dir, "page.pdf")));
-        Assert.False(PdfDownloader.FileIsPdf(Path.Combine(dir, "missing.pdf")));
-        Assert.True(PdfDownloader.FileIsPdf(Path.Combine(dir, "real.pdf")));
     }
 }

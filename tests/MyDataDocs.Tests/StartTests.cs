@@ -43,6 +43,23 @@ public class StartTests
             var page = Harness.Get<Panel>(main, "_myDataPage");
             Assert.True(page.Visible && page.Parent.Visible);
             Assert.Equal("myDATA", Harness.Get<Label>(main, "_crumbSection").Text);
+
+            // The licence line opens the dialog; a renewal that the server does not give keeps the licence state.
+            var before = s.License;
+            string said = null;
+            Dialogs.Expect(async f =>
+            {
+                var message = Harness.Get<Label>(f, "_message");
+                Harness.Type(f, "_key", "AAAA-BBBB-CCCC");
+                Harness.Get<Button>(f, "_activate").PerformClick();
+                try { await Harness.Until(() => message.Text.StartsWith(NoConnection), 40); }
+                catch (TimeoutException) { }
+                said = message.Text;
+                f.DialogResult = DialogResult.Cancel;
+            });
+            Harness.Call(Harness.Get<Label>(main, "_licenseLine"), "OnClick", EventArgs.Empty);
+            Assert.StartsWith(NoConnection, said);
+            Assert.Same(before, s.License);
         });
     }
 }
