@@ -74,10 +74,11 @@ internal static class MyData
                 new XElement(Inv + "nextPartitionKey", "P"), new XElement(Inv + "nextRowKey", (string)page[^1]["mark"])));
         root.Add(new XElement(Inv + "invoicesDoc", page.Select(Invoice)));
         // "cancelledByMark" shows in the invoice and in the cancellations; "cancellationMark" in the cancellations only.
-        var cancelled = page.Where(i => (i["cancelledByMark"] ?? i["cancellationMark"]) != null).ToList();
+        string cancellation(JsonObject i) => (string)(i["cancelledByMark"] ?? i["cancellationMark"]);
+        var cancelled = page.Where(i => cancellation(i) != null).ToList();
         if (cancelled.Count > 0)
             root.Add(new XElement(Inv + "cancelledInvoicesDoc", cancelled.Select(i => new XElement(Inv + "cancelledInvoice",
-                new XElement(Inv + "invoiceMark", (string)i["mark"]), new XElement(Inv + "cancellationMark", (string)(i["cancelledByMark"] ?? i["cancellationMark"])),
+                new XElement(Inv + "invoiceMark", (string)i["mark"]), new XElement(Inv + "cancellationMark", cancellation(i)),
                 new XElement(Inv + "cancellationDate", Date(i).ToString("yyyy-MM-dd", C))))));
         await Http.Send(ctx, 200, "application/xml; charset=utf-8", new XDocument(new XDeclaration("1.0", "utf-8", null), root).ToString());
     }
