@@ -83,7 +83,7 @@ internal sealed class DebtsView : UserControl, ISectionView
         _subject = ViewKit.MakeBox();
         _template = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Font = Theme.Body, Dock = DockStyle.Fill };
         _body = ViewKit.MakeBox(true);
-        _attach = new AttachList();
+        _attach = new AttachList { Dock = DockStyle.Bottom };
         _send = UiButton.Primary("Επανυποβολή", width: 140);
         _allNew = UiButton.Primary("Επανυποβολή", width: 120);
         _draftFor = new Label { Dock = DockStyle.Top, Height = 22, Font = Theme.Small, ForeColor = Theme.Muted,

@@ -665,9 +665,10 @@ internal sealed class MonthlyReportsView : UserControl, ISectionView
 
     /// <summary>
     /// Progress captures the UI synchronization context when it is created here, so runner messages
-    /// reach the status bar on the UI thread. They pass through Redact first.
+    /// reach the status bar on the UI thread. They pass through Redact first. A line that arrives
+    /// after the run has ended is dropped, so the final status stays.
     /// </summary>
-    private void Append(string line) => _status.Text = _s.Redactor.Redact(line);
+    private void Append(string line) { if (_running) { _status.Text = _s.Redactor.Redact(line); } }
 
     private void ChooseFolder()
     {

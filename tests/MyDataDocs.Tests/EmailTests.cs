@@ -133,6 +133,8 @@ public class EmailTests
             await Harness.Until(() => !debts.IsBusy, 60);
             var dgrid = Harness.Get<DataGridView>(debts, "_grid");
             dgrid.CurrentCell = dgrid.Rows[0].Cells[0];
+            var attach = Harness.Get<Control>(debts, "_attach");
+            Assert.True(attach.Width == attach.Parent.ClientSize.Width && attach.Height > 0);   // the draft lists its PDFs
             Dialogs.ExpectMessage(DialogResult.Yes);
             Harness.Get<UiButton>(debts, "_send").PerformClick();
             await Harness.Until(() => Count() == before + 3);

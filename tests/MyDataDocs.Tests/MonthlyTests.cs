@@ -28,7 +28,9 @@ public class MonthlyTests
             var existing = ReportPaths.PdfPath(root, "Δεύτερη ΟΕ", Jan);
             Directory.CreateDirectory(Path.GetDirectoryName(existing));
             File.WriteAllText(existing, "%PDF-1.4 already here");
-            var (v, host) = RequestsTests.Open(s, clients, x => new MonthlyReportsView(x));
+            // Δοκιμαστική ΑΕ runs last: its last month is answered from the year already read, so its
+            // progress line is still on its way when the run ends.
+            var (v, host) = RequestsTests.Open(s, Enumerable.Reverse(clients).ToList(), x => new MonthlyReportsView(x));
             Harness.Get<MaskedTextBox>(v, "_from").Text = "01/2025";
             Harness.Get<MaskedTextBox>(v, "_to").Text = "04/2025";
             Harness.Get<CheckBox>(v, "_skip").Checked = true;
@@ -36,6 +38,7 @@ public class MonthlyTests
             Dialogs.ExpectMessage(DialogResult.No);   // «Να ανοίξει ο φάκελος;»
             await Start(v);
             await Harness.Until(() => Dialogs.Messages.Count == 1 && host.Enabled && host.CanFocus);
+            Assert.Equal("Τέλος — 5 νέα αρχεία για 2 πελάτες", Harness.Get<Control>(v, "_status").Text);
             var last = Harness.Get<Dictionary<Guid, ClientReportResult>>(v, "_last");
             var demo = last[clients[0].Id];
             Assert.Equal("01/2025,02/2025 | 03/2025 | 04/2025", Months(demo.Downloaded, demo.NoFile, demo.NotAvailable));
