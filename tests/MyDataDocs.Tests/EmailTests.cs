@@ -134,7 +134,7 @@ public class EmailTests
             var dgrid = Harness.Get<DataGridView>(debts, "_grid");
             dgrid.CurrentCell = dgrid.Rows[0].Cells[0];
             var attach = Harness.Get<Control>(debts, "_attach");
-            Assert.True(attach.Width == attach.Parent.ClientSize.Width && attach.Height > 0);   // the draft lists its PDFs
+            Assert.True(attach.Width == attach.Parent.DisplayRectangle.Width && attach.Height > 0);   // the draft lists its PDFs
             Dialogs.ExpectMessage(DialogResult.Yes);
             Harness.Get<UiButton>(debts, "_send").PerformClick();
             await Harness.Until(() => Count() == before + 3);
