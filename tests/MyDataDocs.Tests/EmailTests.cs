@@ -8,9 +8,6 @@ public class EmailTests
 {
     private const string Office = "office@logistirio.example";
 
-    private static Control Find(Control root, Func<Control, bool> match) =>
-        match(root) ? root : root.Controls.Cast<Control>().Select(c => Find(c, match)).FirstOrDefault(c => c != null);
-
     /// <summary>The messages the stand-in received since the given count, read back.</summary>
     private static List<(string Envelope, MimeMessage Message)> Received(int skip) =>
         Directory.GetFiles(Harness.MailFolder, "*.eml").OrderBy(f => f).Skip(skip).Select(f =>
@@ -48,7 +45,7 @@ public class EmailTests
                     Harness.Get<NumericUpDown>(f, "_port").Value = port;
                     Harness.Type(f, "_user", Office);
                     Harness.Type(f, "_pass", password);
-                    ((Button)Find(f, c => c is Button && c.Text.StartsWith("Δοκιμαστικό"))).PerformClick();
+                    ((Button)GsisTests.Find(f, c => c is Button && c.Text.StartsWith("Δοκιμαστικό"))).PerformClick();
                 });
                 Form settings = null;
                 Dialogs.Expect(m => { m.DialogResult = DialogResult.OK; settings = m.Owner; if (settings != null) settings.DialogResult = DialogResult.Cancel; });

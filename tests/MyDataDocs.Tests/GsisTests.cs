@@ -23,7 +23,7 @@ public class GsisTests
         });
     }
 
-    private static Control Find(Control root, Func<Control, bool> match) =>
+    internal static Control Find(Control root, Func<Control, bool> match) =>
         match(root) ? root : root.Controls.Cast<Control>().Select(c => Find(c, match)).FirstOrDefault(c => c != null);
 
     [Fact]

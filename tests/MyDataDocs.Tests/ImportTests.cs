@@ -32,7 +32,7 @@ public class ImportTests
             var path = Path.Combine(Harness.Temp(), "pelates.xlsx");
             Dialogs.Expect(f => Harness.ChooseFile(f, path));
             Dialogs.ExpectMessage(DialogResult.No);   // open it in Excel?
-            FindButton(wizard, "⬇  Κατέβασμα template…").PerformClick();
+            ((UiButton)GsisTests.Find(wizard, c => c is UiButton && c.Text == "⬇  Κατέβασμα template…")).PerformClick();
             using (var wb = new XLWorkbook(path))
             {
                 var ws = wb.Worksheet(1);
@@ -75,9 +75,6 @@ public class ImportTests
             Assert.False(File.Exists(path) && Harness.Get<CheckBox>(wizard, "_deleteFile").Checked);
         });
     }
-
-    private static UiButton FindButton(Control root, string text) =>
-        root is UiButton b && b.Text == text ? b : root.Controls.Cast<Control>().Select(c => FindButton(c, text)).FirstOrDefault(x => x != null);
 
     [Fact]
     public void ValidateFindsHalfPairsDuplicatesAndBadCodes_AndAWrongFileIsRefusedInGreek()
