@@ -103,11 +103,13 @@ public sealed class LicenseClient
         {
             ["product"] = Edition.Name, ["key"] = key, ["machine"] = Environment.MachineName,
         }, ct);
-        if (doc.RootElement.ValueKind != JsonValueKind.Object || !doc.RootElement.TryGetProperty("license", out var lic))
-            throw new LicenseException("Ο διακομιστής αδειών έστειλε απάντηση που δεν διαβάζεται.");
         LicenseInfo info;
-        try { info = lic.Deserialize<LicenseInfo>() ?? throw new JsonException(); }
-        catch (JsonException) { throw new LicenseException("Ο διακομιστής αδειών έστειλε απάντηση που δεν διαβάζεται."); }
+        // Not an object, no "license", or one that is null or not a licence: the reply is refused.
+        try { info = doc.RootElement.GetProperty("license").Deserialize<LicenseInfo>() ?? throw new JsonException(); }
+        catch (Exception ex) when (ex is JsonException or KeyNotFoundException or InvalidOperationException)
+        {
+            throw new LicenseException("Ο διακομιστής αδειών έστειλε απάντηση που δεν διαβάζεται.");
+        }
         return Edition.Accepts(info) ? new LicenseState(info, "") : new LicenseState(null, Edition.NotForThisEdition);
     }
 
