@@ -490,7 +490,7 @@ internal sealed class DebtsView : UserControl, ISectionView
         _kOver.Set(AadeDebts.Fmt(over), _srcIndex == 1 ? "ΑΑΔΕ" : _srcIndex == 2 ? "ΚΕΑΟ" : "ΑΑΔΕ + ΚΕΑΟ");
         _kReg.Set(AadeDebts.Fmt(reg), "ενεργές ρυθμίσεις");
         var fresh = shownItems.Where(d => d.IsNew).ToList();
-        var dueSoon = shownItems.Where(d => DueIn(d) is int n && n >= 0 && n <= 2).ToList();
+        var dueSoon = shownItems.Where(d => DueIn(d) is int n && n >= 0 && n <= 3).ToList();
         _kNew.Set(fresh.Count.ToString(), AadeDebts.Fmt(fresh.Sum(d => d.Amount)),
             fresh.Count > 0 ? Theme.NewFg : null);
         _kDue.Set(dueSoon.Count.ToString(), AadeDebts.Fmt(dueSoon.Sum(d => d.Amount)),
@@ -614,7 +614,7 @@ internal sealed class DebtsView : UserControl, ISectionView
                     newTotal += StoreAade(c, cd, res);
                     ok++;
                 }
-                catch (OperationCanceledException) when (ct.IsCancellationRequested) { break; }
+                catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
                 catch (Exception ex)
                 {
                     cd.Status = "error";
@@ -643,7 +643,7 @@ internal sealed class DebtsView : UserControl, ISectionView
                         var res = await new KeaoClient(http).FetchAsync(c, pKeao, ct);
                         newTotal += StoreKeao(c, cd, res);
                     }
-                    catch (OperationCanceledException) when (ct.IsCancellationRequested) { break; }
+                    catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
                     catch (Exception ex)
                     {
                         cd.KeaoStatus = "error";
@@ -984,18 +984,20 @@ internal sealed class DebtsView : UserControl, ISectionView
 
         _send.Enabled = false;
         UseWaitCursor = true;
+        // A row chosen while the send is awaited rebuilds _draft; the sent one is kept here.
+        var draft = _draft;
         try
         {
-            var (sent, fails) = await Mailer.SendAsync(_s.Settings.Email, new[] { _draft });
+            var (sent, fails) = await Mailer.SendAsync(_s.Settings.Email, new[] { draft });
             if (sent.Count > 0)
             {
                 var store = new JsonDataStore<SentLog>(_s.Paths.SentLogFile);
                 var log = store.Load();
-                log.Add(_draft);
+                log.Add(draft);
                 try { store.Save(log); }
                 catch (Exception ex) { _s.Log.Error("Ιστορικό αποστολών", ex); }
                 _logCache = null;
-                _status.Text = "✓ Στάλθηκε στο " + string.Join(", ", _draft.To);
+                _status.Text = "✓ Στάλθηκε στο " + string.Join(", ", draft.To);
                 Changed?.Invoke(this, EventArgs.Empty);
                 BuildDraft();
             }

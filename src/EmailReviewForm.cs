@@ -261,7 +261,7 @@ internal sealed class EmailReviewForm : Form
                 catch (Exception ex) { _s.Log.Error("Ιστορικό αποστολών", ex); }
                 _s.Log.Info($"Email: στάλθηκαν {sent.Count}, σφάλματα {failed.Count}");
             }
-            SentCount = sent.Count;
+            SentCount += sent.Count;
 
             // Τα επιτυχημένα αποεπιλέγονται και σημαίνονται ως σταλμένα.
             foreach (var m in sent)

@@ -369,8 +369,9 @@ internal sealed partial class MainForm : Form
         {
             var gr = e.Graphics;
             Theme.FillRound(gr, new RectangleF(6, 2, 28, 28), 8, Theme.Accent, null);
-            TextRenderer.DrawText(gr, "m", new Font(Theme.MonoName, 10f, FontStyle.Bold),
-                new Rectangle(6, 2, 28, 28), Color.White, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+            using (var mark = new Font(Theme.MonoName, 10f, FontStyle.Bold))
+                TextRenderer.DrawText(gr, "m", mark,
+                    new Rectangle(6, 2, 28, 28), Color.White, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
             var brandW = TextRenderer.MeasureText(gr, "MyDataDocs", Theme.Brand).Width;
             TextRenderer.DrawText(gr, "MyDataDocs", Theme.Brand, new Rectangle(42, 0, brandW + 4, 32), Theme.Text,
                 TextFormatFlags.Left | TextFormatFlags.NoPadding | TextFormatFlags.VerticalCenter);

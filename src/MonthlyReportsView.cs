@@ -627,9 +627,11 @@ internal sealed class MonthlyReportsView : UserControl, ISectionView
             }
 
             int n = results.Sum(r => r.Downloaded.Count);
-            _status.Text = token.IsCancellationRequested
-                ? $"Διακόπηκε — {n} νέα αρχεία"
-                : $"Τέλος — {n} νέα αρχεία για {results.Count} πελάτες";
+            // A run stopped by a Failed client keeps that client's summary in the status.
+            if (results.LastOrDefault()?.Status != ReportClientStatus.Failed)
+                _status.Text = token.IsCancellationRequested
+                    ? $"Διακόπηκε — {n} νέα αρχεία"
+                    : $"Τέλος — {n} νέα αρχεία για {results.Count} πελάτες";
         }
         catch (OperationCanceledException) { _status.Text = "Διακόπηκε"; }
         catch (ReportBrowserException ex)

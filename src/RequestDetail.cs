@@ -58,7 +58,7 @@ internal sealed class RequestDetail : Panel
             {
                 // The card width follows the panel width.
                 card.Width = TextWidth;
-                foreach (Control inner in card.Controls)
+                foreach (Control inner in card.Controls[0].Controls)
                     if (inner is Label lb) lb.MaximumSize = new Size(TextWidth - card.Padding.Horizontal, 0);
             }
     }
@@ -68,7 +68,10 @@ internal sealed class RequestDetail : Panel
     {
         // Layout is batched. Both the early return and the normal end resume it.
         SuspendLayout();
+        // Cleared controls keep their window handles until they are disposed.
+        var old = _flow.Controls.Cast<Control>().ToList();
         _flow.Controls.Clear();
+        old.ForEach(c => c.Dispose());
         if (r == null)
         {
             _flow.Controls.Add(L("Διάλεξε ένα αίτημα για να δεις το κείμενο και την απάντηση.", Theme.Table, Theme.Muted2));

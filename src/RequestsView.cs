@@ -247,7 +247,7 @@ internal sealed class RequestsView : UserControl, ISectionView
                     totalNew += n; totalChanged += ch; totalAnswered += an;
                     _s.Log.Info($"Αιτήματα ΑΑΔΕ: {c.Name}: {cr.Message}");
                 }
-                catch (OperationCanceledException) when (ct.IsCancellationRequested) { break; }
+                catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
                 catch (Exception ex)
                 {
                     cr.Status = "error";

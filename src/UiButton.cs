@@ -66,7 +66,7 @@ internal sealed class UiButton : Button
         Width = Kind switch
         {
             ButtonKind.Tab => textW + (_sub.Length > 0
-                ? TextRenderer.MeasureText(_sub, Mono).Width + 4 : 0) + 4,  // title + gap + sub
+                ? TextRenderer.MeasureText(_sub, MonoSmall).Width + 4 : 0) + 4,  // title + gap + sub
             ButtonKind.Segment => textW + 22,   // segments fit their own label
             ButtonKind.Chip => textW + 26,
             _ => textW + 32

@@ -389,6 +389,10 @@ internal sealed class WebView2ReportBrowser : IReportBrowser
     private async Task NavigateAsync(string url, CancellationToken ct)
     {
         _navDone = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+        // A URL that differs only in its #fragment stays in the same document, which raises no
+        // NavigationCompleted; the caller's wait for the page's content follows.
+        if (url.Contains("#") && (Core.Source ?? "").Split('#')[0] == url.Split('#')[0])
+            _navDone.TrySetResult(true);
         Core.Navigate(url);
         var finished = await Task.WhenAny(_navDone.Task, Task.Delay(PageTimeout, ct));
         ct.ThrowIfCancellationRequested();

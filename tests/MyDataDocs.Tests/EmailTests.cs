@@ -123,9 +123,11 @@ public class EmailTests
             Assert.Equal("02_2025.pdf", report.Attachments.Single().ContentDisposition.FileName);
             mhost.Dispose();
 
-            // The debts mail of the draft panel, with a PDF per source.
+            // The debts mail of the draft panel, with a PDF per source; another company's row chosen
+            // while it is sent does not take its place in the status or the sent log.
             clients[0].Ame = "1234567";
-            var (debts, dhost) = RequestsTests.Open(s, clients.Take(1).ToList(), x => new DebtsView(x));
+            clients[1].Emails = "deuteri@etaireia.example";
+            var (debts, dhost) = RequestsTests.Open(s, clients, x => new DebtsView(x));
             Harness.Get<UiButton>(debts, "_fetch").PerformClick();
             await Harness.Until(() => !debts.IsBusy, 60);
             var dgrid = Harness.Get<DataGridView>(debts, "_grid");
@@ -134,11 +136,48 @@ public class EmailTests
             Assert.True(attach.Width == attach.Parent.DisplayRectangle.Width && attach.Height > 0);   // the draft lists its PDFs
             Dialogs.ExpectMessage(DialogResult.Yes);
             Harness.Get<UiButton>(debts, "_send").PerformClick();
-            await Harness.Until(() => Count() == before + 3);
+            dgrid.CurrentCell = dgrid.Rows.Cast<DataGridViewRow>().First(r => (string)r.Cells["title"].Value == "Τέλη κυκλοφορίας 2025").Cells[0];
+            var status = Harness.Get<Control>(debts, "_status");
+            await Harness.Until(() => status.Text.StartsWith("✓"));
+            Assert.Equal("✓ Στάλθηκε στο pelatis@etaireia.example", status.Text);
+            Assert.False(new JsonDataStore<SentLog>(s.Paths.SentLogFile).Load().Clients.ContainsKey(clients[1].Id));
             var mail = Received(before + 2).Single().Message;
             Assert.Equal(2, mail.Attachments.Count());
             Assert.Contains("Τ.Ο. 9001234567", mail.TextBody);
             dhost.Dispose();
+        });
+    }
+
+    [Fact]
+    public void AMailGivenItsAddressAndSentAfterTheFirstSendCountsWithIt()
+    {
+        Harness.Run(() =>
+        {
+            Harness.StandIn();
+            var s = Harness.Services();
+            s.Settings.Email = Account(Harness.SmtpPort);
+            var mails = new[] { "pelatis@etaireia.example", "" }.Select(to => EmailComposer.RequestAnswer(s.Settings,
+                new ClientInfo { Name = "Πελάτης " + to, Emails = to }, new AadeRequest { CaseNumber = "7", Subject = "Βεβαίωση", AnswerText = "Εγκρίθηκε" })).ToList();
+            Form review = null;
+            Dialogs.Expect(f => { review = f; Harness.Get<UiButton>(f, "_send").PerformClick(); });
+            Dialogs.ExpectMessage(DialogResult.Yes);
+            Dialogs.Expect(m =>
+            {
+                m.DialogResult = DialogResult.OK;
+                review.BeginInvoke(new Action(async () =>
+                {
+                    await Harness.Until(() => !Harness.Get<bool>(review, "_sending"));
+                    var grid = Harness.Get<DataGridView>(review, "_grid");
+                    grid.CurrentCell = grid.Rows[1].Cells[1];
+                    Harness.Type(review, "_to", "deuteri@etaireia.example");
+                    Harness.Call(review, "Store");   // as leaving the address box does
+                    grid.Rows[1].Cells[0].Value = true;
+                    Harness.Get<UiButton>(review, "_send").PerformClick();
+                }));
+            });
+            Dialogs.ExpectMessage(DialogResult.Yes);
+            Dialogs.Expect(m => { m.DialogResult = DialogResult.OK; CloseWhenSent(review); });
+            Assert.Equal(2, EmailReviewForm.Show(null, s, mails));
         });
     }
 

@@ -55,6 +55,13 @@ public class MonthlyTests
             Assert.Equal((0, 2), (demo.Downloaded.Count, demo.Skipped.Count));
             Assert.Single(Dialogs.Messages);
 
+            // A service that does not answer stops the run at its first company, and the status keeps saying so.
+            var services = Environment.GetEnvironmentVariable(ServiceRouting.Variable);
+            Environment.SetEnvironmentVariable(ServiceRouting.Variable, "http://127.0.0.1:1/");
+            try { await Start(v); }
+            finally { Environment.SetEnvironmentVariable(ServiceRouting.Variable, services); }
+            Assert.StartsWith("Δεύτερη ΟΕ: αποτυχία: σύνδεση με ΑΑΔΕ", Harness.Get<Control>(v, "_status").Text);
+
             var zip = Path.Combine(Harness.Temp(), "period.zip");
             Dialogs.Expect(f => Harness.ChooseFile(f, zip));
             Harness.Get<UiButton>(v, "_zip").PerformClick();

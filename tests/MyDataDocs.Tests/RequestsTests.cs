@@ -54,6 +54,18 @@ public class RequestsTests
             Assert.Equal((0, 3), (v.Flagged(), Harness.Get<DataGridView>(v, "_grid").Rows.Count));
             Assert.NotNull(v.LastRun);
 
+            // The answered request's detail: its answer follows the panel's width, and it is let go when another is shown.
+            var detail = Harness.Get<RequestDetail>(v, "_detail");
+            var grid = Harness.Get<DataGridView>(v, "_grid");
+            var rows = grid.Rows.Cast<DataGridViewRow>().ToList();
+            grid.CurrentCell = rows.First(r => ((AadeRequest)r.Tag).IsAnswered).Cells[1];
+            var shown = Harness.Get<FlowLayoutPanel>(detail, "_flow").Controls.Cast<Control>().ToList();
+            var card = shown.OfType<Card>().Single();
+            detail.Width += 100;
+            Assert.Equal(shown[0].MaximumSize.Width - card.Padding.Horizontal, card.Controls[0].Controls[1].MaximumSize.Width);
+            grid.CurrentCell = rows.First(r => !((AadeRequest)r.Tag).IsAnswered).Cells[1];
+            Assert.All(shown, c => Assert.True(c.IsDisposed));
+
             await WithData(d =>
             {
                 var reqs = d["taxisnet"]!["users"]![0]!["requests"]!.AsArray();
@@ -67,7 +79,6 @@ public class RequestsTests
             Assert.Equal("new", items.Single(i => i.CaseNumber == "2026-000103").Flag);
             Assert.Equal((2, 1, 1), (v.Flagged(), v.AnsweredNew(), v.ChangedOnly()));
 
-            var grid = Harness.Get<DataGridView>(v, "_grid");
             grid.SelectAll();
             Harness.Get<UiButton>(v, "_seen").PerformClick();
             Assert.Equal(0, v.Flagged());
