@@ -247,7 +247,7 @@ internal sealed partial class MainForm
         _openFolder.Click += (_, _) => OpenFolder(_s.Settings.ExportFolder);
         _stop.Click += (_, _) => { _cts?.Cancel(); _status.Text = "Διακοπή…"; };
         _settings.Click += (_, _) => EditSettings();
-        _reports.Click += (_, _) => OpenMonthlyReports();
+        _emailSettings.Click += (_, _) => EditEmailSettings();
 
         _tabIncome.Click += (_, _) => ShowTab(false);
         _tabExpense.Click += (_, _) => ShowTab(true);

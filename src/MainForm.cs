@@ -65,7 +65,7 @@ internal sealed partial class MainForm : Form
     private readonly ToolStripMenuItem _miTest = new("Έλεγχος σύνδεσης");
     private readonly ToolStripMenuItem _miDelete = new("Διαγραφή…");
     private readonly UiButton _settings = new("Ρυθμίσεις", ButtonKind.Ghost);
-    private readonly UiButton _reports = new("Email && πρότυπα", ButtonKind.Ghost);
+    private readonly UiButton _emailSettings = new("Email && πρότυπα", ButtonKind.Ghost);
     /// <summary>
     /// The array index is the section index used by ShowSection, Allowed and Section: 0 myDATA, 1
     /// monthly reports, 2 requests, 3 debts.
@@ -444,7 +444,7 @@ internal sealed partial class MainForm : Form
         }
         _licenseLine.Click += (_, _) => ShowLicense();
         _navSettings.Click += (_, _) => EditSettings();
-        _navEmail.Click += (_, _) => OpenMonthlyReports();
+        _navEmail.Click += (_, _) => EditEmailSettings();
 
         var util = new Panel { Dock = DockStyle.Bottom, Height = Edition.Lite ? 110 : 142, BackColor = Theme.Ground };
         var powered = new Label
@@ -599,13 +599,13 @@ internal sealed partial class MainForm : Form
         gridsHost.Controls.Add(_expenseGrid);
 
         var footer = new Panel { Dock = DockStyle.Bottom, Height = 56, BackColor = Theme.Subtle, Padding = new Padding(24, 10, 16, 10) };
-        var left = new FlowLayoutPanel { Dock = DockStyle.Right, AutoSize = true, WrapContents = false, BackColor = Theme.Subtle };
+        var actions = new FlowLayoutPanel { Dock = DockStyle.Right, AutoSize = true, WrapContents = false, BackColor = Theme.Subtle };
         foreach (var b in new[] { _checkAll, _checkNone, _openFolder }) b.Margin = new Padding(0, 0, 2, 0);
         _stop.Margin = _excel.Margin = new Padding(8, 0, 0, 0);
         _pdf.Margin = new Padding(10, 0, 0, 0);
-        left.Controls.AddRange(new Control[] { _selectedLabel, _checkAll, _checkNone, _openFolder, _stop, _excel, _pdf });
+        actions.Controls.AddRange(new Control[] { _selectedLabel, _checkAll, _checkNone, _openFolder, _stop, _excel, _pdf });
         footer.Controls.Add(_totals);
-        footer.Controls.Add(left);
+        footer.Controls.Add(actions);
 
         _myDataPage.Controls.Add(gridsHost);
         // The bottom controls are added line, footer, status. The status bar docks first at the

@@ -561,7 +561,7 @@ internal sealed partial class MainForm
 
     // --- Πρότυπα & email ---
 
-    private void OpenMonthlyReports()
+    private void EditEmailSettings()
     {
         if (EmailReviewForm.EditSettings(this, _s))
             _status.Text = "Ρυθμίσεις email αποθηκεύτηκαν";
@@ -650,7 +650,7 @@ internal sealed partial class MainForm
         _fetchOne.Enabled = has && !_busy;
         _fetchAll.Enabled = _clients.Count > 0 && !_busy;
         _pdf.Enabled = _excel.Enabled = _checkAll.Enabled = _checkNone.Enabled = Scope().Any() && !_busy;
-        _settings.Enabled = _reports.Enabled = _navSettings.Enabled = _navEmail.Enabled = !_busy;
+        _settings.Enabled = _emailSettings.Enabled = _navSettings.Enabled = _navEmail.Enabled = !_busy;
         _from.Enabled = _to.Enabled = !_busy;
         foreach (var b in _periods) b.Enabled = !_busy;
         foreach (var b in _sides) b.Enabled = !_busy;
