@@ -95,10 +95,10 @@ internal sealed class EmailReviewForm : Form
         form.Controls.Add(_subject);
         form.Controls.Add(Cap("Θέμα"));
         // Το πρότυπο αλλάζει τα πεδία για το τρέχον email· «Σε όλα» εφαρμόζει και στα υπόλοιπα.
-        var troll = new Panel { Dock = DockStyle.Top, Height = 28, BackColor = Theme.Surface };
-        troll.Controls.Add(_template);
-        troll.Controls.Add(_templateAll);
-        form.Controls.Add(troll);
+        var templateRow = new Panel { Dock = DockStyle.Top, Height = 28, BackColor = Theme.Surface };
+        templateRow.Controls.Add(_template);
+        templateRow.Controls.Add(_templateAll);
+        form.Controls.Add(templateRow);
         form.Controls.Add(Cap("Πρότυπο"));
         form.Controls.Add(_to);
         form.Controls.Add(Cap("Προς (πολλά με κόμμα)"));
@@ -145,10 +145,10 @@ internal sealed class EmailReviewForm : Form
         _to.Leave += (_, _) => Store();
         _subject.Leave += (_, _) => Store();
         _body.Leave += (_, _) => Store();
-        foreach (var t in _s.Settings.Templates) _template.Items.Add(new TplItem(t));
+        foreach (var t in _s.Settings.Templates) _template.Items.Add(new TemplateItem(t));
         _template.SelectedIndexChanged += (_, _) =>
         {
-            if (_loading || _current is null || _template.SelectedItem is not TplItem ti) return;
+            if (_loading || _current is null || _template.SelectedItem is not TemplateItem ti) return;
             // Recipients are read from the text box, not from _current.To, so typing not yet
             // stored survives. Subject and body are replaced by the template.
             var to = Mailer.ParseAddresses(_to.Text);            // δεν τα αγγίζει το πρότυπο
@@ -158,7 +158,7 @@ internal sealed class EmailReviewForm : Form
         };
         _templateAll.Click += (_, _) =>
         {
-            if (_template.SelectedItem is not TplItem ti) return;
+            if (_template.SelectedItem is not TemplateItem ti) return;
             Store();                                            // κρατάει τις χειροκίνητες αλλαγές
             foreach (var m in _mails) m.Apply(ti.T);
             ShowCurrent();
@@ -193,7 +193,7 @@ internal sealed class EmailReviewForm : Form
         // template over the stored edits.
         _loading = true;
         // With no matching TemplateId the selection becomes null and the combo shows nothing.
-        _template.SelectedItem = _template.Items.Cast<TplItem>().FirstOrDefault(t => t.T.Id == _current?.TemplateId);
+        _template.SelectedItem = _template.Items.Cast<TemplateItem>().FirstOrDefault(t => t.T.Id == _current?.TemplateId);
         _loading = false;
         _to.Text = _current is null ? "" : string.Join(", ", _current.To);
         _subject.Text = _current?.Subject ?? "";
@@ -345,7 +345,7 @@ internal sealed class EmailReviewForm : Form
     }
 
     /// <summary>Στοιχείο του αναπτυσσόμενου προτύπου.</summary>
-    private sealed record TplItem(EmailTemplate T)
+    private sealed record TemplateItem(EmailTemplate T)
     {
         /// <summary>
         /// The ComboBox shows ToString, so this is the text the user sees.
