@@ -233,7 +233,7 @@ internal sealed class ImportWizard : Form
         _progress.Value = 0;
         UpdateUi();
 
-        var baseUrl = _s.Settings.UseDevEndpoint ? "https://mydataapidev.aade.gr/" : "https://mydatapi.aade.gr/myDATA/";
+        var baseUrl = _s.Settings.UseDevEndpoint ? AppServices.MyDataDev : AppServices.MyDataProd;
         try
         {
             for (var i = 0; i < todo.Count; i++)
@@ -387,11 +387,11 @@ internal sealed class ImportWizard : Form
             return;
         }
 
-        var unchecked0 = _rows.Count(r => r.WillImport && r.MyDataCheck == MyDataCheck.Unchecked);
+        var notChecked = _rows.Count(r => r.WillImport && r.MyDataCheck == MyDataCheck.Unchecked);
 
         var msg = $"Θα προστεθούν {fresh} νέοι πελάτες" + (updates > 0 ? $" και θα ενημερωθούν {updates}" : "") + "." +
                   (skipped > 0 ? $"\n{skipped} γραμμές δεν θα περαστούν (σφάλματα ή παράλειψη)." : "") +
-                  (unchecked0 > 0 ? $"\n{unchecked0} δεν ελέγχθηκαν στο myDATA (θα φανεί στην πρώτη άντληση)." : "") +
+                  (notChecked > 0 ? $"\n{notChecked} δεν ελέγχθηκαν στο myDATA (θα φανεί στην πρώτη άντληση)." : "") +
                   "\n\nΣυνέχεια;";
         if (MessageBox.Show(this, msg, "Εισαγωγή πελατών", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
             return;

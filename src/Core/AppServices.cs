@@ -9,8 +9,8 @@ namespace MyDataDocs.Core;
 /// the one HttpClient and the licence.</summary>
 public sealed class AppServices
 {
-    private const string MyDataProd = "https://mydatapi.aade.gr/myDATA/";
-    private const string MyDataDev = "https://mydataapidev.aade.gr/";
+    public const string MyDataProd = "https://mydatapi.aade.gr/myDATA/";
+    public const string MyDataDev = "https://mydataapidev.aade.gr/";
 
     private AppServices(AppPaths paths)
     {
