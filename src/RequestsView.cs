@@ -49,7 +49,7 @@ internal sealed class RequestsView : UserControl, ISectionView
     {
         foreach (var c in _chips) c.Margin = new Padding(0, 4, 8, 0);
         var search = new SearchField(_search, 210) { Margin = new Padding(6, 2, 0, 0) };
-        var left = ViewKit.Toolbar(
+        var toolbar = ViewKit.Toolbar(
             new List<Control> { _count }.Concat(_chips).Concat(new Control[] { search }).ToArray(),
             new Control[] { _seen, _email, _fetch });
 
@@ -60,13 +60,13 @@ internal sealed class RequestsView : UserControl, ISectionView
         ViewKit.Col(_grid, "Κατάσταση", 140, fill: false, name: "state");
         _hover = ViewKit.TrackHover(_grid);
 
-        var petition = new Panel { Dock = DockStyle.Fill, BackColor = Theme.Surface };
-        petition.Controls.Add(_grid);
-        petition.Controls.Add(Theme.Line(DockStyle.Right));
-        petition.Controls.Add(_detail);
-        Controls.Add(petition);
+        var body = new Panel { Dock = DockStyle.Fill, BackColor = Theme.Surface };
+        body.Controls.Add(_grid);
+        body.Controls.Add(Theme.Line(DockStyle.Right));
+        body.Controls.Add(_detail);
+        Controls.Add(body);
         Controls.Add(Theme.Line(DockStyle.Top));
-        Controls.Add(left);
+        Controls.Add(toolbar);
         Controls.Add(_status);
     }
 
