@@ -37,7 +37,7 @@ internal sealed class RequestDetail : Panel
     /// <summary>
     /// A zero maximum height means the label wraps at TextWidth and grows downwards.
     /// </summary>
-    private Label L(string text, Font font, Color color, int top = 0) => new()
+    private Label WrapLabel(string text, Font font, Color color, int top = 0) => new()
     {
         Text = text,
         Font = font,
@@ -74,26 +74,26 @@ internal sealed class RequestDetail : Panel
         old.ForEach(c => c.Dispose());
         if (r == null)
         {
-            _flow.Controls.Add(L("Διάλεξε ένα αίτημα για να δεις το κείμενο και την απάντηση.", Theme.Table, Theme.Muted2));
+            _flow.Controls.Add(WrapLabel("Διάλεξε ένα αίτημα για να δεις το κείμενο και την απάντηση.", Theme.Table, Theme.Muted2));
             ResumeLayout(true);
             return;
         }
 
-        _flow.Controls.Add(L($"ΑΙΤ {r.CaseNumber}  ·  {shortDate(r.Submitted)}", Theme.MonoSmall, Theme.Muted2));
-        _flow.Controls.Add(L(r.Subject, Theme.DetailTitle, Theme.Text, 6));
+        _flow.Controls.Add(WrapLabel($"ΑΙΤ {r.CaseNumber}  ·  {shortDate(r.Submitted)}", Theme.MonoSmall, Theme.Muted2));
+        _flow.Controls.Add(WrapLabel(r.Subject, Theme.DetailTitle, Theme.Text, 6));
         // Empty parts are dropped so no stray separator appears. With neither part present, the
         // line is omitted.
         var meta = string.Join(" · ", new[] { client?.Name ?? "", r.Category }.Where(x => x.Length > 0));
-        if (meta.Length > 0) _flow.Controls.Add(L(meta, Theme.Table, Theme.Muted, 4));
+        if (meta.Length > 0) _flow.Controls.Add(WrapLabel(meta, Theme.Table, Theme.Muted, 4));
         string statusLine = $"Κατάσταση: {r.Status}"
             + (r.PrevStatus?.Length > 0 ? $"  (πριν: {r.PrevStatus}, αλλαγή {ViewKit.When(r.StatusChangedAt)})" : "")
             + $"  ·  ενημέρωση {shortDate(r.Updated)}";
-        _flow.Controls.Add(L(statusLine, Theme.Small, Theme.Muted2, 4));
+        _flow.Controls.Add(WrapLabel(statusLine, Theme.Small, Theme.Muted2, 4));
 
         if (r.MessageText.Length > 0)
         {
-            _flow.Controls.Add(L("ΚΕΙΜΕΝΟ ΑΙΤΗΜΑΤΟΣ", Theme.TinyBold, Theme.Muted2, 18));
-            _flow.Controls.Add(L(r.MessageText, Theme.Table, Theme.Text2, 6));
+            _flow.Controls.Add(WrapLabel("ΚΕΙΜΕΝΟ ΑΙΤΗΜΑΤΟΣ", Theme.TinyBold, Theme.Muted2, 18));
+            _flow.Controls.Add(WrapLabel(r.MessageText, Theme.Table, Theme.Text2, 6));
         }
 
         // The answer block — the whole point of this view. Green when the AADE has replied, neutral otherwise.
