@@ -1,15 +1,12 @@
 namespace MyDataDocs.App;
 
-/// Список ПРИЛОЖЕННЫХ ИСХОДНИКОВ под текстом промпта — с PDF-меткой каждый.
-/// Нужен, чтобы пользователь видел: те файлы, что видны сверху в области контекста,
-/// уже названы в промпте и идут в запрос как исходники — а область под формой показывает
-/// только файлы, которые ещё НЕ в промпте.
-/// Высота авто: 0, когда списка нет; иначе по числу строк.
+/// <summary>The e-mail draft's attachments under its text, one row a file with a PDF tag.
+/// Its height follows the list: 0 when there is none, otherwise by the number of rows.</summary>
 sealed class AttachList : Control {
     List<string> _files = new();
     public AttachList() { SetStyle(ControlStyles.OptimizedDoubleBuffer | ControlStyles.AllPaintingInWmPaint | ControlStyles.UserPaint | ControlStyles.ResizeRedraw, true); BackColor = Theme.PanelRight; }
 
-    /// Заменить список (имена файлов без пути — полного пути в промпте нет, только имя).
+    /// <summary>Replaces the list; only the file names are shown, without their folders.</summary>
     public void Set(IEnumerable<string> files) {
         _files = files.Select(f => Path.GetFileName(f) ?? f).ToList();
         // Zero height hides the panel when empty; otherwise 24 px per row plus 10 padding, so
