@@ -56,13 +56,11 @@ internal sealed class UiButton : Button
         set { _sub = value; FitWidth(); Invalidate(); } }
     public void FitWidth()
     {
-        var s = new Size();
         // "&&" is drawn as a single "&" because DrawText treats "&" as a mnemonic prefix, so the
         // width is measured on the text as it will show. Segments are always measured in TableBold
         // so a segment keeps its width when it becomes selected and switches to the bold face.
-        s = TextRenderer.MeasureText(Text.Replace("&&", "&"),
-            Kind == ButtonKind.Segment ? TableBold : Font);
-        var textW = s.Width;
+        var textW = TextRenderer.MeasureText(Text.Replace("&&", "&"),
+            Kind == ButtonKind.Segment ? TableBold : Font).Width;
         Width = Kind switch
         {
             ButtonKind.Tab => textW + (_sub.Length > 0
@@ -142,12 +140,11 @@ internal sealed class UiButton : Button
             var title = BodyBold;
             var titleW = TextRenderer.MeasureText(g, Text, title, Size.Empty,
                 TextFormatFlags.NoPadding).Width;
-            var y = 0;
-            TextRenderer.DrawText(g, Text, title, new Rectangle(0, y, titleW + 2, Height), ink,
+            TextRenderer.DrawText(g, Text, title, new Rectangle(0, 0, titleW + 2, Height), ink,
                 TextFormatFlags.NoPadding | TextFormatFlags.NoPrefix | TextFormatFlags.VerticalCenter);
             if (_sub.Length > 0)
                 TextRenderer.DrawText(g, _sub, MonoSmall,
-                    new Rectangle(titleW + 6, y + 1, Width - titleW - 6, Height),
+                    new Rectangle(titleW + 6, 1, Width - titleW - 6, Height),
                     Faint, TextFormatFlags.NoPadding | TextFormatFlags.VerticalCenter);
             if (Selected)
                 using (var bar = new SolidBrush(Accent))
@@ -189,8 +186,6 @@ internal sealed class UiButton : Button
                     new RectangleF(1.5f, 1.5f, Width - 3.5f, Height - 3.5f), radius))
                 g.DrawPath(p, path);
     }
-
-    private static Color Hex(int rgb) => Theme.Hex(rgb);
 
     public static UiButton Primary(string text, int? width = null) => Make(text, ButtonKind.Primary, width);
     public static UiButton Secondary(string text, int? width = null) => Make(text, ButtonKind.Secondary, width);
