@@ -532,8 +532,7 @@ internal sealed class DebtsView : UserControl, ISectionView
                 string.Join(" · ", d.Discount.Select(kv => kv.Key + ": " + kv.Value));
             _inst.Rows[di].DefaultCellStyle.BackColor = Theme.OkBg;
         }
-        var loadCols = _inst.Columns;
-        loadCols[loadCols.Count - 1].AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill;
+        _inst.Columns[_inst.Columns.Count - 1].AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill;
 
         if (Data.Clients.TryGetValue(r.Client.Id, out var cd))
             foreach (var h in cd.History.AsEnumerable().Reverse())
