@@ -50,7 +50,7 @@ internal static partial class Taxisnet
                 await Http.Json(ctx, 200, me["requests"]?.DeepClone() ?? new JsonArray());
                 break;
             default:
-                if (!await Extra(ctx, path, me)) await Http.Send(ctx, 404, "text/plain", "Not Found");
+                if (!await ReportsOrDebts(ctx, path, me)) await Http.Send(ctx, 404, "text/plain", "Not Found");
                 break;
         }
     }
@@ -62,5 +62,5 @@ internal static partial class Taxisnet
     }
 
     /// <summary>The debts and monthly reports paths; false when the path is none of them.</summary>
-    private static partial Task<bool> Extra(HttpListenerContext ctx, string path, JsonObject me);
+    private static partial Task<bool> ReportsOrDebts(HttpListenerContext ctx, string path, JsonObject me);
 }

@@ -9,7 +9,7 @@ internal static partial class Taxisnet
 {
     private static readonly CultureInfo El = CultureInfo.GetCultureInfo("el-GR");
 
-    private static partial async Task<bool> Extra(HttpListenerContext ctx, string path, JsonObject me)
+    private static partial async Task<bool> ReportsOrDebts(HttpListenerContext ctx, string path, JsonObject me)
     {
         var q = ctx.Request.QueryString;
         switch (path)
