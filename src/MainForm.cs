@@ -301,7 +301,7 @@ internal sealed partial class MainForm : Form
 
         // Must be the first column, because ColCheck is 0.
         col("", "Checked", 58);
-        g.Columns[0].ToolTipText = "Κλικ εδώ: τσέκ/ξετσέκ σε όλα όσα φαίνονται";
+        g.Columns[ColCheck].ToolTipText = "Κλικ εδώ: τσέκ/ξετσέκ σε όλα όσα φαίνονται";
         col("Ημ/νία", "IssueDate", 92);
         col("Τύπος", "InvoiceTypeDescription", 120, fill: 100);
         col("Σειρά-Αριθμός · ΜΑΡΚ", "Number", 160);

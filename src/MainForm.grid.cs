@@ -144,7 +144,7 @@ internal sealed partial class MainForm
         var name = col.Name;
         var right = col.HeaderCell.Style.Alignment == DataGridViewContentAlignment.MiddleRight;
         // The check column gets 24 px of left padding, matching the checkbox drawn at X + 24.
-        var padLeft = e.ColumnIndex == 0 ? 24 : 5;
+        var padLeft = e.ColumnIndex == ColCheck ? 24 : 5;
         var padRight = name == "Pdf" ? 24 : 5;
         var r = new Rectangle(b.X + padLeft, b.Y, Math.Max(0, b.Width - padLeft - padRight), b.Height);
 
