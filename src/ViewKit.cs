@@ -3,7 +3,7 @@ using MyDataDocs.Core;
 
 namespace MyDataDocs.App;
 
-/// <summary>Shared helpers for the light, table-based data views (modules, transmitted, requests).</summary>
+/// <summary>Shared helpers for the light, table-based data views (monthly reports, requests, debts).</summary>
 internal static class ViewKit
 {
     /// <summary>A themed data grid: light surface, no header/selection fill, accent left bar on checked rows.</summary>
