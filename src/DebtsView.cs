@@ -421,6 +421,9 @@ internal sealed class DebtsView : UserControl, ISectionView
         return due is null || d.Amount == 0 ? null : WorkingDaysUntil(due.Value);
     }
 
+    /// <summary>Due today or within 3 working days: the row's pill and the KPI count the same ones.</summary>
+    private static bool DueSoon(int? days) => days is >= 0 and <= 3;
+
     /// <summary>Κατάσταση και χρώματα του pill της γραμμής.
     /// Η πηγή ΔΕΝ φαίνεται εδώ (είναι στη δική της στήλη).</summary>
     private static (string Label, Color Bg, Color Fg) State(DebtItem d)
@@ -428,7 +431,7 @@ internal sealed class DebtsView : UserControl, ISectionView
         if (d.IsNew) return ("Νέα", Theme.NewBg, Theme.NewFg);
 
         int? days = DueIn(d);
-        if (days is >= 0 and <= 3)
+        if (DueSoon(days))
             return (days == 0 ? "Λήγει σήμερα" : $"Λήγει σε {days} ημ.", Theme.WarnBg, Theme.WarnFg);
         if (d.Regulated) return ("Σε ρύθμιση", Theme.AccentSoft, Theme.AccentText);
         if (days == -1) return ("Ληξιπρόθεσμη", Theme.ErrBg, Theme.ErrFg);
@@ -490,7 +493,7 @@ internal sealed class DebtsView : UserControl, ISectionView
         _kOver.Set(AadeDebts.Fmt(over), _srcIndex == 1 ? "ΑΑΔΕ" : _srcIndex == 2 ? "ΚΕΑΟ" : "ΑΑΔΕ + ΚΕΑΟ");
         _kReg.Set(AadeDebts.Fmt(reg), "ενεργές ρυθμίσεις");
         var fresh = shownItems.Where(d => d.IsNew).ToList();
-        var dueSoon = shownItems.Where(d => DueIn(d) is int n && n >= 0 && n <= 3).ToList();
+        var dueSoon = shownItems.Where(d => DueSoon(DueIn(d))).ToList();
         _kNew.Set(fresh.Count.ToString(), AadeDebts.Fmt(fresh.Sum(d => d.Amount)),
             fresh.Count > 0 ? Theme.NewFg : null);
         _kDue.Set(dueSoon.Count.ToString(), AadeDebts.Fmt(dueSoon.Sum(d => d.Amount)),
